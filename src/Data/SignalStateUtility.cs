@@ -9,7 +9,7 @@ namespace Elrelio.Client.Data
         /// <summary>
         /// 1 is Green, 2 Amber, 3 and above Red. Zero, negative and other values give None.
         /// </summary>
-        public static SignalState GetSignalState(int warningLevel)
+        public static SignalState GetSignalState(this int warningLevel)
         {
             return warningLevel switch
             {
@@ -20,7 +20,7 @@ namespace Elrelio.Client.Data
             };
         }
 
-        public static SignalState GetSignalState(IEnumerable<TinyUserConfidence> conf)
+        public static SignalState GetSignalState(this IEnumerable<TinyUserConfidence> conf)
         {
             // this returns Loading when the dev likely forgot to handle null
             if (conf is null) return SignalState.Loading;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Elrelio.Client.Data.Shared;
 using Elrelio.Client.Services.Logging;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -66,3 +66,14 @@ namespace Elrelio.Client.Utility
         MNT_ERR_PB_CONVERSIONFAILED = 11
     }
 }
+
+namespace Elrelio.Client.Utility
+{
+    public static class MntStatusExtensions
+    {
+        /// <summary>
+        /// True for the OK statuses (zero and below).
+        /// </summary>
+        public static bool Success(this MntStatus status) => status <= MntStatus.MNT_OK;
+    }
+}

@@ -11,7 +11,7 @@ namespace Elrelio.Client.Data.Shared
         /// Comparison is done in UTC. End is checked first, so the end instant itself counts as
         /// Past, and a meeting whose start equals its end is never Present.
         /// </summary>
-        public static EventDataTimeTag GetTag(DateTime now, EventData eventData)
+        public static EventDataTimeTag GetTag(this DateTime now, EventData eventData)
         {
             var currentTimeUtc = now.ToUniversalTime();
             var startTimeUtc = eventData.MeetingStartTime.ToUniversalTime();
@@ -55,7 +55,7 @@ namespace Elrelio.Client.Data.Shared
         /// <summary>
         /// Requires an absolute URI. Empty, relative or malformed strings are rejected.
         /// </summary>
-        public static bool HasValidMeetingLink(EventData eventData) {
+        public static bool HasValidMeetingLink(this EventData eventData) {
             if (string.IsNullOrEmpty(eventData.FullUrl)) {
                 return false;
             }
@@ -77,7 +77,7 @@ namespace Elrelio.Client.Data.Shared
         /// FullUrl counts as a location only when it is non-empty and not an absolute URI. location
         /// is assigned FullUrl even when false is returned.
         /// </summary>
-        public static bool TryGetMeetingLocation(EventData eventData, out string location)
+        public static bool TryGetMeetingLocation(this EventData eventData, out string location)
         {
             location = eventData.FullUrl;
 

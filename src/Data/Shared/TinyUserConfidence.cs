@@ -44,7 +44,7 @@ namespace Elrelio.Client.Data.Shared
         /// </summary>
         public bool InAttendance { get; set; }
         public bool IsSocial { get; set; }
-        public bool IsNetarX { get; set; }
+        public bool IsPellaNo { get; set; }
 
         public string FileEvaluationId { get; set; } = string.Empty;
 

@@ -19,6 +19,7 @@ namespace Elrelio.Client.Services.Capture
         Error,
         Canceled,
         Compatible,
+        CompatibleButTimeout,
     }
 
     /// <summary>

@@ -194,7 +194,7 @@ namespace Elrelio.Client.Services.Capture
     public Task<CaptureCompatibility> QueryScreenCaptureCompatibilityAsync(CancellationToken cancellationToken)
     {
       return Task.FromResult(SystemInfo.operatingSystemFamily == OperatingSystemFamily.MacOSX ?
-        CaptureCompatibility.CompatibleMacOS : CaptureCompatibility.IncompatibleOS);
+        CaptureCompatibility.Compatible : CaptureCompatibility.IncompatibleOS);
     }
   }
 }

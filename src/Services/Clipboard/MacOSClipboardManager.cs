@@ -90,7 +90,7 @@ namespace Elrelio.Client.Services.Clipboard
             MntStatus status = MNT_Pasteboard_RetrievePasteboardFiles(out IntPtr buffer, out int bufferLength);
             logger.LogDebug($"{nameof(MNT_Pasteboard_RetrievePasteboardFiles)}: status {status}");
 
-            if (status != MntStatus.Success)
+            if (status != MntStatus.MNT_OK)
             {
                 return Array.Empty<string>();
             }
@@ -108,7 +108,7 @@ namespace Elrelio.Client.Services.Clipboard
         {
             MntStatus status = MNT_Pasteboard_RetrievePasteboardImage(out IntPtr buffer, out int bufferLength);
             logger.LogDebug($"{nameof(MNT_Pasteboard_RetrievePasteboardImage)}: status {status}");
-            if (status != MntStatus.Success)
+            if (status != MntStatus.MNT_OK)
             {
                 return null;
             }

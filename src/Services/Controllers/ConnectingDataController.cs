@@ -19,13 +19,9 @@ namespace Elrelio.Client.Services.Controllers
         public void OnMessage(PipeMessage message)
         {
             // All other message types are ignored.
-            switch (message.MessageType)
+            if (message.MessageType == PipeMessageTypes.UnregisteredDevice)
             {
-                case PipeMessageTypes.UnregisteredDevice:
-                {
-                    this.FailureReason = ConnectionFailureReason.UnregisteredDevice;
-                    break;
-                }
+                this.FailureReason = ConnectionFailureReason.UnregisteredDevice;
             }
         }
         

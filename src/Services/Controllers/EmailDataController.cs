@@ -116,7 +116,7 @@ namespace Elrelio.Client.Services.Controllers
 				{
 					emailTimeoutToast.Display();
 					SetCurrentParticipants(Array.Empty<TinyUserConfidence>(), UpdateSource.Init);
-					Sentry.Unity.SentrySdk.CaptureMessage($"Waited longer than {emailTimeout} seconds for an email to evaluate", s => s.SetExtra("email_identifier", lastResultIdentifier), Sentry.SentryLevel.Warning);
+					global::Sentry.Unity.SentrySdk.CaptureMessage($"Waited longer than {emailTimeout} seconds for an email to evaluate", s => s.SetExtra("email_identifier", lastResultIdentifier), global::Sentry.SentryLevel.Warning);
 					Debug.LogWarning($"Waited longer than {emailTimeout} seconds for an email with identifier {lastResultIdentifier} to evaluate");
 				}
 
@@ -173,7 +173,7 @@ namespace Elrelio.Client.Services.Controllers
 			}
 			catch(Exception e)
 			{
-				Sentry.Unity.SentrySdk.CaptureMessage("Failed to parse email response", s => s.SetExtra("data", data), Sentry.SentryLevel.Error);
+				global::Sentry.Unity.SentrySdk.CaptureMessage("Failed to parse email response", s => s.SetExtra("data", data), global::Sentry.SentryLevel.Error);
 				Debug.LogException(e);
 				return null;
 			}

@@ -2,7 +2,6 @@ using Elrelio.Client.Services.Capture;
 using Elrelio.Client.Services.Contexts;
 using Elrelio.Client.Services.Logging;
 using Elrelio.Client.UI.Controllers;
-using Elrelio.Client.UI.Sections.Files;
 using UnityEngine;
 
 namespace Elrelio.Client.Services.Controllers;
@@ -30,12 +29,12 @@ public class FilesUIController : MonoBehaviour
             s.SetUIController(this);
             if (gotActive)
             {
-                s.UpdateScreenActive(isActive: false);
+                s.UpdateScreenActive(active: false);
             } 
             else
             {
                 gotActive = s.HandleActiveQuery();
-                s.UpdateScreenActive(isActive: gotActive);
+                s.UpdateScreenActive(active: gotActive);
             }   
         }
     }
@@ -47,7 +46,7 @@ public class FilesUIController : MonoBehaviour
     {
         foreach (var s in screens)
         {
-            s.UpdateScreenActive(isActive: activeScreen == s);
+            s.UpdateScreenActive(active: activeScreen == s);
         }
     }
 

@@ -358,10 +358,10 @@ namespace Elrelio.Client.Services.Controllers
                 {
                     string resultMsg = req.Result == null ? "null" : "an empty list";
                     logger.LogWarning($"Participants request unexpectedly returned {resultMsg}. Using existing participants. ({key})");
-                    Sentry.Unity.SentrySdk.CaptureMessage(
+                    global::Sentry.Unity.SentrySdk.CaptureMessage(
                         $"Participants request unexpectedly returned {resultMsg}. Using existing participants.",
                         scope => scope.SetExtra("meeting_key", key),
-                        Sentry.SentryLevel.Warning);
+                        global::Sentry.SentryLevel.Warning);
                 }
             }
             cacheItem.Completed = true;

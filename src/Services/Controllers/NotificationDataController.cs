@@ -267,9 +267,9 @@ namespace Elrelio.Client.Services.Controllers
             if (!success)
             {
                 logger.LogWarning($"Failed {markViewedAttempts} times to mark notification {id} as viewed");
-                Sentry.Unity.SentrySdk.CaptureMessage($"Failed {markViewedAttempts} times to mark notification as viewed",
+                global::Sentry.Unity.SentrySdk.CaptureMessage($"Failed {markViewedAttempts} times to mark notification as viewed",
                     scope => scope.SetExtra("notification_id", id),
-                    Sentry.SentryLevel.Error);
+                    global::Sentry.SentryLevel.Error);
             }
         }
 

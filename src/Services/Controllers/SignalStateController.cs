@@ -1,10 +1,8 @@
 using System.Linq;
 using Elrelio.Client.Data;
 using Elrelio.Client.Services.Contexts;
-using Elrelio.Client.Services.Webcam;
 using Elrelio.Client.UI;
 using Elrelio.Client.Window;
-using Elrelio.Client.Window.Capture;
 using Elrelio.Client.Window.Tray;
 using Elrelio.Client.Utility;
 using UnityEngine;

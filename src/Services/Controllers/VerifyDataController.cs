@@ -14,6 +14,7 @@ using Elrelio.Client.Window.Notifications;
 using Humanizer;
 using Sentry;
 using Sentry.Unity;
+using SentrySdk = Sentry.Unity.SentrySdk;
 using UnityEngine;
 using UnityEngine.Events;
 
@@ -374,7 +375,7 @@ public class VerifyDataController : MonoBehaviour
                     openRequests.Remove(n);
 
                     //Update UI
-                    notificationDataController.UpdateNotification(n.NotificationId, ignoreTime: 2f);
+                    notificationDataController.UpdateNotification(n.NotificationId, afterSeconds: 2f);
                 }
             }
         }

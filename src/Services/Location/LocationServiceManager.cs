@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
 using Elrelio.Client.Config;
+using Elrelio.Client.Data;
 using Elrelio.Client.Data.Shared;
 using Elrelio.Client.Services.Controllers;
 using Elrelio.Client.Services.Logging;

@@ -4,6 +4,7 @@ using Newtonsoft.Json;
 using Sentry;
 using Sentry.Protocol.Envelopes;
 using Sentry.Unity;
+using SentrySdk = Sentry.Unity.SentrySdk;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Networking;

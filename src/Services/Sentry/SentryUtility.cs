@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Sentry;
 using Sentry.Unity;
+using SentrySdk = Sentry.Unity.SentrySdk;
 using System;
 using System.Threading.Tasks;
 using UnityEngine;

@@ -166,7 +166,7 @@ namespace Elrelio.Client.UI.Components
             // Only interactability is updated on each poll. The tooltip is built lazily on hover
             // so the clipboard is not queried for it every period.
             iconButton.SetInteractable(
-                filesInClipboard || imageInClipboard ? VerticalIconButton.InteractableType.Yes : VerticalIconButton.InteractableType.No, false);
+                filesInClipboard || imageInClipboard ? VerticalIconButton.InteractableType.Full : VerticalIconButton.InteractableType.Disabled, false);
         }
 
         private void UpdateTooltip()

@@ -74,7 +74,7 @@ namespace Elrelio.Client.UI.Components
         /// Must run before Key, OnClick or OnJoinButton are used, since they read EventData and
         /// controller.
         /// </summary>
-        public void Initialize(EventData eventData, EventDataTimeTag timeTag, MeetingListController controller)
+        public void Initialize(EventData eventData, EventDataTimeTag timeTag, MeetingListController controller = null)
         {
             EventData = eventData;
             TimeTag = timeTag;

@@ -1,6 +1,5 @@
 using Elrelio.Client.Data.Shared;
 using Elrelio.Client.Services.Logging;
-using Elrelio.Client.Services.Net;
 using Elrelio.Client.Services.Sensor;
 using System;
 using System.Collections;

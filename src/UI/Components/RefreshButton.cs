@@ -52,7 +52,7 @@ namespace Elrelio.Client.UI.Components
             }
 
             lastState = state;
-            if (state == RefreshState.Hidden)
+            if (state == RefreshState.Inactive)
             {
                 rootContainer.SetActive(false);
                 return;

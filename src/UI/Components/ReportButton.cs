@@ -5,7 +5,6 @@ using UnityEngine.UI;
 using TMPro;
 using Elrelio.Client.Data.Shared;
 using Elrelio.Client.Data;
-using Elrelio.Client.Services.Net;
 
 namespace Elrelio.Client.UI.Components
 {

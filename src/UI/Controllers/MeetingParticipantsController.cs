@@ -1,3 +1,4 @@
+using Elrelio.Client.Data;
 using Elrelio.Client.Data.Shared;
 using Elrelio.Client.Services.Controllers;
 using Elrelio.Client.UI.Components;
@@ -131,8 +132,8 @@ namespace Elrelio.Client.UI.Controllers
       .OrderByDescending(t => t.Item2).Select(t => t.Item1)
       .ToList()
         : participants;
-      mainParticipants.UpdateParticipants(listToUse?.Where(p => p.WarningLevel != WarningLevel.None));
-      notEvaluatedParticipants.UpdateParticipants(listToUse?.Where(p => p.WarningLevel == WarningLevel.None));
+      mainParticipants.UpdateParticipants(listToUse?.Where(p => p.WarningLevel.GetSignalState() != SignalState.None));
+      notEvaluatedParticipants.UpdateParticipants(listToUse?.Where(p => p.WarningLevel.GetSignalState() == SignalState.None));
       noSearchResultsObject.SetActive(searchActive && participants != null && participants.Any() && (listToUse == null || !listToUse.Any()));
       if (noSearchResultsObject.activeSelf)
       {

@@ -15,7 +15,7 @@ namespace Elrelio.Client.UI.Utility
         /// topRight holds that size, not a corner. Corners (10,20) and (110,70) give x 10, y 20,
         /// width 100, height 50.
         /// </summary>
-        public static Rect GetWorldRect(RectTransform rt)
+        public static Rect GetWorldRect(this RectTransform rt)
         {
             var corners = new Vector3[4];
             rt.GetWorldCorners(corners);

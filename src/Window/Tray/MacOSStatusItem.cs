@@ -61,7 +61,7 @@ namespace Elrelio.Client.Window.Tray
         static extern MntStatus MNT_MenuBarTools_SetMenuItemClickHandler(IntPtr clickHandler);
         [DllImport("MacNativeTools", EntryPoint = "MNT_MenuBarTools_ModifyContextMenu")]
         static extern MntStatus MNT_MenuBarTools_ModifyContextMenu(
-            [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPUTF8Str)] string[] labels,
+            [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr)] string[] labels,
             [MarshalAs(UnmanagedType.LPArray)] int[] flags,
             [MarshalAs(UnmanagedType.LPArray)] int[] parentIndices,
             int count);

@@ -24,7 +24,7 @@ namespace Elrelio.Client.Window.Tray
         [SerializeField, Tooltip("Default icon if the render texture cannot be created")]
         private Texture2D fallbackTrayIcon;
         [SerializeField, Tooltip("Canvas scaler used to set the units per pixel of the canvas")]
-        private UI.CanvasScaler trayIconCanvasScaler;
+        private UnityEngine.UI.CanvasScaler trayIconCanvasScaler;
         [SerializeField, Tooltip("Canvas scale given per rendered pixel")]
         private float trayIconCanvasScalePerPixel = 0.02f;
         [SerializeField, Tooltip("Max FPS of the tray icon update/render loop")]

@@ -8,7 +8,7 @@ using Elrelio.Client.Services.Logging;
 using Elrelio.Client.UI.Controllers;
 using UnityEngine;
 using UnityEngine.Events;
-using Utils;
+using Elrelio.Client.Window.Tray.Utils;
 using Time = UnityEngine.Time;
 
 namespace Elrelio.Client.Window.Tray

@@ -1,0 +1,75 @@
+// Stand-in for the Sentry Unity SDK: options, the options-configuration asset, start-up and static forwarders to the Sentry package.
+using System;
+using UnityEngine;
+
+namespace Sentry.Unity
+{
+    public class SentryUnityOptions : SentryOptions
+    {
+        public bool Enabled { get; set; } = true;
+    }
+
+    public abstract class SentryOptionsConfiguration : ScriptableObject
+    {
+        public abstract void Configure(SentryUnityOptions options);
+    }
+
+    public static class SentryUnity
+    {
+        /// <summary>
+        /// What the Unity SDK does at start-up: builds the options, lets the configuration asset
+        /// change them, and starts the SDK when it stays enabled with a DSN.
+        /// </summary>
+        public static IDisposable Init(SentryOptionsConfiguration config)
+        {
+            SentryUnityOptions options = new SentryUnityOptions();
+            config?.Configure(options);
+            if (!options.Enabled || string.IsNullOrWhiteSpace(options.Dsn))
+            {
+                return null;
+            }
+            return global::Sentry.SentrySdk.Init(options);
+        }
+    }
+
+    public static class SentrySdk
+    {
+        public static bool IsEnabled => global::Sentry.SentrySdk.IsEnabled;
+
+        public static SentryId CaptureMessage(string message, SentryLevel level = SentryLevel.Info)
+        {
+            return global::Sentry.SentrySdk.CaptureMessage(message, level);
+        }
+
+        public static SentryId CaptureMessage(string message, Action<Scope> configureScope, SentryLevel level = SentryLevel.Info)
+        {
+            return global::Sentry.SentrySdk.CaptureMessage(message, configureScope, level);
+        }
+
+        public static void ConfigureScope(Action<Scope> configureScope)
+        {
+            global::Sentry.SentrySdk.ConfigureScope(configureScope);
+        }
+
+        public static ITransactionTracer StartTransaction(string name, string operation)
+        {
+            return global::Sentry.SentrySdk.StartTransaction(name, operation);
+        }
+
+        public static BaggageHeader GetBaggage()
+        {
+            return global::Sentry.SentrySdk.GetBaggage();
+        }
+    }
+}
+
+namespace Sentry.Unity.Integrations
+{
+    /// <summary>The exception the Unity SDK reports when the main thread stops answering.</summary>
+    public class ApplicationNotRespondingException : Exception
+    {
+        public ApplicationNotRespondingException(string message) : base(message)
+        {
+        }
+    }
+}
