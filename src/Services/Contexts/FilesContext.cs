@@ -117,9 +117,9 @@ namespace Elrelio.Client.Services.Contexts
             return SignalState.Undefined;
         }
 
-        private void Start()
+        private void Update()
         {
-            // Runs in Start, after Awake has set the provider.
+            // Runs every frame, after Awake has set the provider, so the state follows the files.
             UpdateSignalState();
         }
     }

@@ -646,6 +646,7 @@ namespace Elrelio.Client.Services.Controllers
             blobConfigTask = null;
             
             ctsDisable = new CancellationTokenSource();
+            disableCancellationToken = ctsDisable.Token;
         }
 
         // Editor callback

@@ -107,8 +107,6 @@ namespace UnityEngine
     {
         internal readonly AwaitablePromise promise = new AwaitablePromise();
 
-        public bool IsCompleted => promise.IsCompleted;
-
         public Awaiter GetAwaiter() => new Awaiter(this);
 
         /// <summary>Completes on the main thread in the next frame.</summary>
@@ -125,8 +123,8 @@ namespace UnityEngine
             return awaitable;
         }
 
-        /// <summary>Completes on the main thread in the frame in which the operation is done.</summary>
-        public static Awaitable FromAsyncOperation(AsyncOperation op, CancellationToken cancellationToken = default)
+        // Completes on the main thread in the frame in which the operation is done.
+        internal static Awaitable FromAsyncOperation(AsyncOperation op)
         {
             var awaitable = new Awaitable();
             if (op.isDone)
@@ -134,8 +132,7 @@ namespace UnityEngine
                 awaitable.promise.Complete(null, null);
                 return awaitable;
             }
-            StandInPlayer.WaitForFrame(() => op.isDone || cancellationToken.IsCancellationRequested, () => awaitable.promise.Complete(
-                op.isDone ? null : new OperationCanceledException(cancellationToken), null));
+            StandInPlayer.WaitForFrame(() => op.isDone, () => awaitable.promise.Complete(null, null));
             return awaitable;
         }
 
@@ -189,8 +186,6 @@ namespace UnityEngine
     public class Awaitable<T>
     {
         internal readonly AwaitablePromise promise = new AwaitablePromise();
-
-        public bool IsCompleted => promise.IsCompleted;
 
         public Awaiter GetAwaiter() => new Awaiter(this);
 

@@ -23,10 +23,6 @@ namespace UnityEngine
     {
         ILogHandler logHandler { get; set; }
 
-        bool logEnabled { get; set; }
-
-        LogType filterLogType { get; set; }
-
         void Log(LogType logType, object message);
 
         void Log(LogType logType, object message, Object context);
@@ -41,36 +37,21 @@ namespace UnityEngine
 
         public ILogHandler logHandler { get; set; }
 
-        public bool logEnabled { get; set; } = true;
-
-        public LogType filterLogType { get; set; } = LogType.Log;
-
-        private bool Allowed(LogType type) => logEnabled && (type == LogType.Exception || (filterLogType != LogType.Exception && type <= filterLogType));
-
         public void Log(LogType logType, object message) => Log(logType, message, null);
 
         public void Log(LogType logType, object message, Object context)
         {
-            if (Allowed(logType))
-            {
-                logHandler.LogFormat(logType, context, "{0}", message is null ? "Null" : message.ToString());
-            }
+            logHandler.LogFormat(logType, context, "{0}", message is null ? "Null" : message.ToString());
         }
 
         public void LogFormat(LogType logType, Object context, string format, params object[] args)
         {
-            if (Allowed(logType))
-            {
-                logHandler.LogFormat(logType, context, format, args);
-            }
+            logHandler.LogFormat(logType, context, format, args);
         }
 
         public void LogException(Exception exception, Object context)
         {
-            if (logEnabled)
-            {
-                logHandler.LogException(exception, context);
-            }
+            logHandler.LogException(exception, context);
         }
     }
 
@@ -86,7 +67,6 @@ namespace UnityEngine
             {
                 Console.WriteLine(text);
             }
-            Application.RaiseLogMessage(text, "", logType);
         }
 
         public void LogException(Exception exception, Object context)
@@ -95,7 +75,6 @@ namespace UnityEngine
             {
                 Console.WriteLine(exception.ToString());
             }
-            Application.RaiseLogMessage($"{exception.GetType().Name}: {exception.Message}", exception.StackTrace ?? "", LogType.Exception);
         }
     }
 

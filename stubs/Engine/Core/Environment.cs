@@ -58,13 +58,9 @@ namespace UnityEngine
         internal static string streamingAssetsPathValue;
         internal static bool isPlayingValue = true;
 
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-
         public static event Func<bool> wantsToQuit;
 
         public static event Action quitting;
-
-        public static event LogCallback logMessageReceived;
 
         public static string productName => productNameValue;
 
@@ -113,8 +109,6 @@ namespace UnityEngine
         }
 
         internal static void RaiseQuitting() => quitting?.Invoke();
-
-        internal static void RaiseLogMessage(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
     }
 
     public struct RefreshRate

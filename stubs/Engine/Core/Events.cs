@@ -18,8 +18,6 @@ namespace UnityEngine.Events
 
         public void RemoveAllListeners() => runtime.Clear();
 
-        public int GetPersistentEventCount() => persistent.Count;
-
         protected void AddRuntime(Delegate call) => runtime.Add(call);
 
         protected void RemoveRuntime(Delegate call) => runtime.RemoveAll(d => d.Equals(call));

@@ -132,12 +132,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => components.Find(type.IsInstanceOfType);
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -149,12 +143,6 @@ namespace UnityEngine
                 }
             }
             return list.ToArray();
-        }
-
-        public T GetComponentInChildren<T>(bool includeInactive = false)
-        {
-            T[] all = GetComponentsInChildren<T>(includeInactive);
-            return all.Length > 0 ? all[0] : default;
         }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -194,19 +182,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = transformRef; t is not null; t = t.parentRef)
-            {
-                if (includeInactive || t.gameObject.activeInHierarchy)
-                {
-                    list.AddRange(t.gameObject.GetComponents<T>());
-                }
-            }
-            return list.ToArray();
-        }
     }
 
     public class Component : Object
@@ -233,19 +208,11 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObjectRef.GetComponent<T>();
 
-        public Component GetComponent(Type type) => gameObjectRef.GetComponent(type);
-
-        public bool TryGetComponent<T>(out T component) => gameObjectRef.TryGetComponent(out component);
-
         public T[] GetComponents<T>() => gameObjectRef.GetComponents<T>();
-
-        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObjectRef.GetComponentInChildren<T>(includeInactive);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObjectRef.GetComponentsInChildren<T>(includeInactive);
 
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObjectRef.GetComponentInParent<T>(includeInactive);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObjectRef.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component

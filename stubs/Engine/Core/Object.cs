@@ -23,8 +23,6 @@ namespace UnityEngine
 
         internal virtual void SetName(string value) => objectName = value;
 
-        public int GetInstanceID() => RuntimeHelpers.GetHashCode(this);
-
         public static bool operator ==(Object a, Object b)
         {
             bool aNull = a is null || a.isDestroyed;
@@ -47,10 +45,6 @@ namespace UnityEngine
         public override string ToString() => isDestroyed ? "null" : $"{name} ({GetType().FullName})";
 
         public static void Destroy(Object obj) => StandInPlayer.ScheduleDestroy(obj);
-
-        public static void DestroyImmediate(Object obj) => StandInPlayer.DestroyNow(obj);
-
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Pool
 {
-    public class ObjectPool<T> : IDisposable where T : class
+    public class ObjectPool<T> where T : class
     {
         private readonly Stack<T> free = new Stack<T>();
         private readonly Func<T> createFunc;
@@ -25,19 +25,12 @@ namespace UnityEngine.Pool
             this.maxSize = maxSize;
         }
 
-        public int CountAll { get; private set; }
-
-        public int CountInactive => free.Count;
-
-        public int CountActive => CountAll - CountInactive;
-
         public T Get()
         {
             T element;
             if (free.Count == 0)
             {
                 element = createFunc();
-                CountAll++;
             }
             else
             {
@@ -60,7 +53,6 @@ namespace UnityEngine.Pool
             }
             else
             {
-                CountAll--;
                 actionOnDestroy?.Invoke(element);
             }
         }
@@ -72,9 +64,6 @@ namespace UnityEngine.Pool
                 actionOnDestroy?.Invoke(element);
             }
             free.Clear();
-            CountAll = 0;
         }
-
-        public void Dispose() => Clear();
     }
 }

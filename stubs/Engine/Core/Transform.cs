@@ -20,8 +20,6 @@ namespace UnityEngine
             set => SetParent(value, true);
         }
 
-        public Transform root => parentRef is null ? this : parentRef.root;
-
         public int childCount => children.Count;
 
         public Transform GetChild(int index) => children[index];
@@ -104,8 +102,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public bool IsChildOf(Transform parent)
         {
@@ -218,20 +214,6 @@ namespace UnityEngine
 
     public sealed class RectTransform : Transform
     {
-        public enum Axis
-        {
-            Horizontal = 0,
-            Vertical = 1,
-        }
-
-        public enum Edge
-        {
-            Left = 0,
-            Right = 1,
-            Top = 2,
-            Bottom = 3,
-        }
-
         [SerializeField] private Vector2 anchorMinValue = new Vector2(0.5f, 0.5f);
         [SerializeField] private Vector2 anchorMaxValue = new Vector2(0.5f, 0.5f);
         [SerializeField] private Vector2 anchoredPositionValue;
@@ -268,34 +250,6 @@ namespace UnityEngine
             set => Change(() => pivotValue = value);
         }
 
-        public Vector2 offsetMin
-        {
-            get => anchoredPositionValue - sizeDeltaValue * pivotValue;
-            set
-            {
-                Vector2 d = value - offsetMin;
-                Change(() =>
-                {
-                    sizeDeltaValue -= d;
-                    anchoredPositionValue += d * (Vector2.one - pivotValue);
-                });
-            }
-        }
-
-        public Vector2 offsetMax
-        {
-            get => anchoredPositionValue + sizeDeltaValue * (Vector2.one - pivotValue);
-            set
-            {
-                Vector2 d = value - offsetMax;
-                Change(() =>
-                {
-                    sizeDeltaValue += d;
-                    anchoredPositionValue += d * pivotValue;
-                });
-            }
-        }
-
         public Rect rect
         {
             get
@@ -305,45 +259,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis;
-            float parentSize = i == 0 ? ParentRect().width : ParentRect().height;
-            Vector2 delta = sizeDeltaValue;
-            float value = size - parentSize * (i == 0 ? anchorMaxValue.x - anchorMinValue.x : anchorMaxValue.y - anchorMinValue.y);
-            if (i == 0)
-            {
-                delta.x = value;
-            }
-            else
-            {
-                delta.y = value;
-            }
-            sizeDelta = delta;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            bool vertical = edge == Edge.Top || edge == Edge.Bottom;
-            bool fromEnd = edge == Edge.Top || edge == Edge.Right;
-            float anchor = fromEnd ? 1f : 0f;
-            Change(() =>
-            {
-                if (vertical)
-                {
-                    anchorMinValue.y = anchorMaxValue.y = anchor;
-                    sizeDeltaValue.y = size;
-                    anchoredPositionValue.y = fromEnd ? -inset - size * (1f - pivotValue.y) : inset + size * pivotValue.y;
-                }
-                else
-                {
-                    anchorMinValue.x = anchorMaxValue.x = anchor;
-                    sizeDeltaValue.x = size;
-                    anchoredPositionValue.x = fromEnd ? -inset - size * (1f - pivotValue.x) : inset + size * pivotValue.x;
-                }
-            });
-        }
-
         public void GetWorldCorners(Vector3[] fourCornersArray)
         {
             Rect r = rect;
@@ -351,19 +266,6 @@ namespace UnityEngine
             fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
             fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
             fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
-        }
-
-        public void GetLocalCorners(Vector3[] fourCornersArray)
-        {
-            Rect r = rect;
-            fourCornersArray[0] = new Vector3(r.xMin, r.yMin, 0f);
-            fourCornersArray[1] = new Vector3(r.xMin, r.yMax, 0f);
-            fourCornersArray[2] = new Vector3(r.xMax, r.yMax, 0f);
-            fourCornersArray[3] = new Vector3(r.xMax, r.yMin, 0f);
-        }
-
-        public void ForceUpdateRectTransforms()
-        {
         }
 
         // The pivot sits at anchoredPosition from the point of the anchor rectangle that the pivot names.

@@ -20,8 +20,6 @@ namespace UnityEngine
             set => m_ReferencePixelsPerUnit = value;
         }
 
-        public bool isRootCanvas => rootCanvas == this;
-
         public Canvas rootCanvas
         {
             get

@@ -248,13 +248,6 @@ namespace UnityEngine.EventSystems
                 }
             }
         }
-
-        public bool IsPointerOverGameObject()
-        {
-            List<RaycastResult> results = new List<RaycastResult>();
-            RaycastAll(new PointerEventData(this) { position = Input.mousePosition }, results);
-            return results.Count > 0;
-        }
     }
 
     /// <summary>Delivers an event to the handler components of a GameObject, as Unity's ExecuteEvents.</summary>

@@ -43,8 +43,6 @@ namespace UnityEngine.UI
 
         public RectTransform rectTransform => transform as RectTransform;
 
-        public Canvas canvas => GetComponentInParent<Canvas>();
-
         public CanvasRenderer canvasRenderer
         {
             get

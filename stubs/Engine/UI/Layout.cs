@@ -118,7 +118,8 @@ namespace UnityEngine.UI
             return depth;
         }
 
-        // Runs the queues in the next frame unless Canvas.StandInRenderCanvases runs them first.
+        // Runs the queues in the next frame (after Update) unless Canvas.StandInRenderCanvases runs
+        // them first; while elements keep coming, a pass is booked for every frame.
         private static void Schedule()
         {
             if (!scheduled)
@@ -176,6 +177,10 @@ namespace UnityEngine.UI
             {
                 graphicQueue.Clear();
                 performingGraphics = false;
+            }
+            if (layout.Length + graphics.Length > 0)
+            {
+                Schedule();
             }
         }
 

@@ -71,12 +71,6 @@ namespace UnityEngine.Networking
 
         public string url { get; set; }
 
-        public Uri uri
-        {
-            get => new Uri(url);
-            set => url = value.AbsoluteUri;
-        }
-
         public string method { get; set; } = kHttpVerbGET;
 
         /// <summary>Seconds before the request fails with "Request timeout"; 0 means no limit.</summary>
@@ -132,10 +126,6 @@ namespace UnityEngine.Networking
             }
         }
 
-        public ulong uploadedBytes => (ulong)Interlocked.Read(ref uploadSent);
-
-        public ulong downloadedBytes => (ulong)Interlocked.Read(ref downloadReceived);
-
         public float uploadProgress
         {
             get
@@ -188,31 +178,11 @@ namespace UnityEngine.Networking
             requestHeaders.Add(new KeyValuePair<string, string>(name, value ?? string.Empty));
         }
 
-        public string GetRequestHeader(string name)
-        {
-            foreach (KeyValuePair<string, string> header in requestHeaders)
-            {
-                if (string.Equals(header.Key, name, StringComparison.OrdinalIgnoreCase))
-                {
-                    return header.Value;
-                }
-            }
-            return string.Empty;
-        }
-
         public string GetResponseHeader(string name)
         {
             lock (sync)
             {
                 return responseHeaders.TryGetValue(name, out string value) ? value : null;
-            }
-        }
-
-        public Dictionary<string, string> GetResponseHeaders()
-        {
-            lock (sync)
-            {
-                return responseHeaders.Count == 0 ? null : new Dictionary<string, string>(responseHeaders, StringComparer.OrdinalIgnoreCase);
             }
         }
 
