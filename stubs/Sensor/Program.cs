@@ -61,6 +61,13 @@ namespace Elrelio.Sensor
 
         private static async System.Threading.Tasks.Task Serve(Sensor sensor, HttpContext context)
         {
+            if (SentryReceiver.IsEnvelope(context.Request))
+            {
+                await SentryReceiver.Receive(context);
+                return;
+            }
+
+            // The body is read as JSON whatever its Content-Type says (raw bodies may come as octet-stream).
             string text = await new StreamReader(context.Request.Body).ReadToEndAsync();
             Reply reply;
             try
@@ -79,6 +86,11 @@ namespace Elrelio.Sensor
             {
                 context.Response.ContentType = "text/plain";
                 await context.Response.WriteAsync(plain);
+            }
+            else if (reply.Body is byte[] png)
+            {
+                context.Response.ContentType = "image/png";
+                await context.Response.Body.WriteAsync(png);
             }
             else if (reply.Body != null)
             {

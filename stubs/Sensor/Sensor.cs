@@ -57,6 +57,10 @@ namespace Elrelio.Sensor
             lock (gate)
             {
                 ExpireRequests();
+                if (method == "GET" && path.StartsWith("/images/"))
+                {
+                    return ProfileImage(path.Substring("/images/".Length));
+                }
                 switch (method + " " + path.Trim('/').ToLowerInvariant())
                 {
                     case "POST heartbeat":
@@ -120,6 +124,18 @@ namespace Elrelio.Sensor
                         return new Reply(404, null, "no such endpoint");
                 }
             }
+        }
+
+        /// <summary>A directory person's picture at images/{UserId}.png, in a colour of their own.</summary>
+        private Reply ProfileImage(string file)
+        {
+            JToken person = data["People"].FirstOrDefault(p => (string)p["UserId"] + ".png" == file);
+            if (person == null)
+            {
+                return new Reply(404, null, "no such image");
+            }
+            byte[] colour = System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(file));
+            return Ok(Png.Solid(64, 64, colour[0], colour[1], colour[2]), (string)person["EmailAddress"]);
         }
 
         private static Reply Ok(object body, string note)

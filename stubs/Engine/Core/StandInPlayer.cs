@@ -176,6 +176,15 @@ namespace UnityEngine
                     SendMessage(c, "LateUpdate");
                 }
             }
+            // Rendering: the canvases' layout and graphic rebuilds, then the enabled cameras.
+            Canvas.StandInRenderCanvases();
+            if (UnityEngine.Rendering.OnDemandRendering.willCurrentFrameRender)
+            {
+                foreach (Camera camera in Camera.allCameras)
+                {
+                    camera.Render();
+                }
+            }
             ProcessDestroys();
         }
 
