@@ -17,6 +17,7 @@ namespace Elrelio.Client.Tests
     public static class TestApp
     {
         public static string Root { get; private set; }
+        public static string RepositoryRoot => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
         public static readonly List<string> Log = new();
 
         [ModuleInitializer]

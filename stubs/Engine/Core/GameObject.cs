@@ -232,8 +232,9 @@ namespace UnityEngine
             }
         }
 
-        // As in Unity: true between OnEnable and OnDisable, so false during Awake.
-        public bool isActiveAndEnabled => enabledCalled;
+        // As in Unity: true between OnEnable and OnDisable, so false during Awake, and false as soon
+        // as the object is deactivated.
+        public bool isActiveAndEnabled => enabledCalled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour

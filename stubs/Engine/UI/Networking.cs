@@ -240,6 +240,23 @@ namespace UnityEngine.Networking
         {
             try
             {
+                if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && uri.IsFile)
+                {
+                    // A local file: read as it is; a missing one cannot be reached.
+                    if (!File.Exists(uri.LocalPath))
+                    {
+                        Finish(Result.ConnectionError, "Cannot connect to destination host");
+                        return;
+                    }
+                    lock (sync)
+                    {
+                        currentResponseCode = 200;
+                    }
+                    string fileError = downloadHandler?.Receive(await File.ReadAllBytesAsync(uri.LocalPath, token), null);
+                    Finish(fileError == null ? Result.Success : Result.DataProcessingError,
+                        fileError == null ? null : "Data Processing Error, see Download Handler error");
+                    return;
+                }
                 using SocketsHttpHandler handler = new SocketsHttpHandler
                 {
                     AllowAutoRedirect = redirectLimit > 0,
