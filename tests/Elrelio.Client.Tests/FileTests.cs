@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using Elrelio.Client.Data;
+using Elrelio.Client.Services.Contexts;
+using Elrelio.Client.Services.Sensor;
+using Xunit;
+
+namespace Elrelio.Client.Tests
+{
+    /// <summary>Job 7: evaluating a file.</summary>
+    public class FileTests
+    {
+        private readonly ScenePlayer player = ScenePlayer.Shared;
+
+        [Fact]
+        public void DroppedFileIsUploadedEvaluatedAndShowsItsVerdict()
+        {
+            // The Sensor's verdict is the person whose address the uploaded blob contains.
+            string file = NewFile("dropped.png", "marcus.keller@partner.example");
+            OpenFilesTab();
+
+            player.Do(() => player.Commands.Run($"drop \"{file}\""));
+
+            Assert.True(player.WaitFor(() => Row("dropped.png", "Analyzing")));
+            Assert.True(player.WaitFor(() => Row("dropped.png", "Impersonation suspected")));
+            Assert.Equal(SignalState.Red, player.Do(() => player.Scene.Root.GetComponentsInChildren<FilesContext>(true)[0].SignalState));
+            // The user's earlier file, from GetResultsByUser.
+            Assert.Contains("\"board-call.mp4\"", player.Screen());
+        }
+
+        private void OpenFilesTab()
+        {
+            Assert.True(player.WaitFor(() => SensorServiceProvider.IsConnected));
+            // The small signal opens the main panel; once open, the signal is hidden.
+            Assert.True(player.WaitFor(() =>
+            {
+                player.Commands.Run("click Signal");
+                return player.Screen().Contains("FilesTab");
+            }));
+            player.Do(() => player.Commands.Run("click FilesTab"));
+            Assert.True(player.WaitFor(() => player.Screen().Contains("FilesMainScreen")));
+        }
+
+        /// <summary>True when the files list shows the file's row with that status.</summary>
+        private bool Row(string name, string status)
+        {
+            string screen = Elrelio.Start.Commands.Screen(player.Scene.Canvas);
+            int at = screen.IndexOf($"Name: \"{name}\"", StringComparison.Ordinal);
+            if (at < 0)
+            {
+                return false;
+            }
+            int next = screen.IndexOf("Name: \"", at + 1, StringComparison.Ordinal);
+            return screen.Substring(at, (next < 0 ? screen.Length : next) - at).Contains($"Status: \"{status}\"");
+        }
+
+        /// <summary>A new PNG in its own folder, with the text in a chunk the Sensor reads.</summary>
+        private static string NewFile(string name, string text)
+        {
+            string folder = Path.Combine(TestApp.Root, "files", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string path = Path.Combine(folder, name);
+            byte[] png = Convert.FromBase64String(
+                "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg==");
+            File.WriteAllBytes(path, png);
+            File.AppendAllText(path, text);
+            return path;
+        }
+    }
+}
