@@ -28,6 +28,33 @@ namespace Elrelio.Client.Tests
             Assert.Contains("\"board-call.mp4\"", player.Screen());
         }
 
+        [Fact]
+        public void DeniedCaptureShowsThePermissionScreenAndRetryCapturesAfterTheNotice()
+        {
+            OpenFilesTab();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(TestApp.RepositoryRoot, "stubs", "bin") + ":" + path);
+            try
+            {
+                player.Do(() => player.Commands.Run("permission screencapture no"));
+                player.Do(() => player.Commands.Run("click CaptureScreen"));
+                Assert.True(player.WaitFor(() => player.Screen().Contains("CapturePermissionScreen")));
+
+                player.Do(() => player.Commands.Run("permission screencapture yes"));
+                player.Do(() => player.Commands.Run("click Retry"));
+                Assert.True(player.WaitFor(() => player.Screen().Contains("CaptureNoticeScreen")));
+                player.Do(() => player.Commands.Run("click Continue"));
+
+                Assert.True(player.WaitFor(() => Row("Screenshot ", "Not in directory")));
+                Assert.Contains("FilesMainScreen", player.Screen());
+            }
+            finally
+            {
+                player.Do(() => player.Commands.Run("permission screencapture no"));
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
+
         private void OpenFilesTab()
         {
             Assert.True(player.WaitFor(() => SensorServiceProvider.IsConnected));
@@ -41,11 +68,11 @@ namespace Elrelio.Client.Tests
             Assert.True(player.WaitFor(() => player.Screen().Contains("FilesMainScreen")));
         }
 
-        /// <summary>True when the files list shows the file's row with that status.</summary>
+        /// <summary>True when the files list shows a row whose name starts so, with that status.</summary>
         private bool Row(string name, string status)
         {
             string screen = Elrelio.Start.Commands.Screen(player.Scene.Canvas);
-            int at = screen.IndexOf($"Name: \"{name}\"", StringComparison.Ordinal);
+            int at = screen.IndexOf($"Name: \"{name}", StringComparison.Ordinal);
             if (at < 0)
             {
                 return false;

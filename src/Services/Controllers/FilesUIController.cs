@@ -44,9 +44,17 @@ public class FilesUIController : MonoBehaviour
     /// </summary>
     public void ForceActivateScreen(FileScreenController activeScreen)
     {
+        // The others are hidden first: showing a screen can change the capture state, which
+        // switches the screens again, and that switch must not be undone here.
         foreach (var s in screens)
         {
-            s.UpdateScreenActive(active: activeScreen == s);
+            if (activeScreen != s)
+                s.UpdateScreenActive(active: false);
+        }
+        foreach (var s in screens)
+        {
+            if (activeScreen == s)
+                s.UpdateScreenActive(active: true);
         }
     }
 
