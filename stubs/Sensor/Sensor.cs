@@ -13,6 +13,7 @@ namespace Elrelio.Sensor
     {
         private static readonly Guid GenericType = new Guid("00000012-0000-0000-0000-000000000001");
         private static readonly Guid VerificationRequestType = new Guid("00000012-0000-0000-0000-000000000002");
+        private static readonly Guid VerificationResponseType = new Guid("00000012-0000-0000-0000-000000000003");
         private const int Pending = 1, Verified = 2, Denied = 3, Expired = 4;
         private const int Unprocessed = 1, TimeoutFailure = 2, Processed = 3;
 
@@ -307,8 +308,12 @@ namespace Elrelio.Sensor
             verify["StatusText"] = isThisYou ? "Verified" : "Denied";
             notification["NotificationData"] = verify.ToString(Formatting.None);
             notification["Viewed"] = true;
+            // The outcome comes back to the user as a response notification, as the result popup shows it.
+            string with = $"the {((string)verify["InteractionType"]).ToLowerInvariant()} with {verify["RequestedByUser"]["FullName"]}";
+            JObject outcome = AddNotification(VerificationResponseType, isThisYou ? "Verification confirmed" : "Verification denied",
+                isThisYou ? $"You confirmed {with} was you." : $"You said {with} was not you. Your administrator has been told.", verify, DateTime.UtcNow, false);
             return Ok(new JObject { ["HasIssue"] = false, ["Message"] = "", ["VerificationRequestNotification"] = notification },
-                $"request {requestId} {verify["StatusText"]}");
+                $"request {requestId} {verify["StatusText"]}; response notification {outcome["NotificationId"]}: {pipe.Send(PipeClient.Notification, outcome)}");
         }
 
         // ---------- files ----------
@@ -422,7 +427,7 @@ namespace Elrelio.Sensor
                         return (parts[0] == "help" ? "" : $"not a command: {line}\n") + "commands:\n" +
                             "  email <sender address>       an e-mail from this sender is opened in Outlook\n" +
                             "  outlook <status>             Outlook's add-in reports its status\n" +
-                            "  verify <address> [type]      a colleague asks this user to verify an interaction\n" +
+                            "  verify <address> [minutes] [type]  a colleague asks this user to verify an interaction (expiring in minutes)\n" +
                             "  notify <title> [| message]   a new notification for this user\n" +
                             "  unregistered                 this device is not registered\n" +
                             "  help";
@@ -456,16 +461,22 @@ namespace Elrelio.Sensor
         /// <summary>A colleague's verification request for this user, arriving as a notification.</summary>
         private string Verify(string arg)
         {
-            string[] words = arg.Split(' ', 2);
+            string[] words = arg.Split(' ', 3);
             JObject from = Lookup(words[0]);
-            string interaction = words.Length > 1 ? words[1] : (string)data["InteractionOptions"][0];
+            double minutes = (double)data["VerificationMinutes"];
+            if (words.Length > 1 && double.TryParse(words[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double given))
+            {
+                minutes = given;
+                words = words.Where((_, i) => i != 1).ToArray();
+            }
+            string interaction = words.Length > 1 ? string.Join(" ", words.Skip(1)) : (string)data["InteractionOptions"][0];
             var verify = new JObject
             {
                 ["VerificationRequestId"] = Guid.NewGuid(),
                 ["InteractionType"] = interaction,
                 ["VerificationStatus"] = Pending,
                 ["RequestedByUser"] = new JObject { ["UserId"] = from["UserId"], ["FullName"] = from["Name"], ["EmailAddress"] = from["EmailAddress"] },
-                ["VerificationExpiresAt"] = DateTime.UtcNow.AddMinutes((double)data["VerificationMinutes"]),
+                ["VerificationExpiresAt"] = DateTime.UtcNow.AddMinutes(minutes),
                 ["Note"] = "",
                 ["StatusText"] = "Pending"
             };
