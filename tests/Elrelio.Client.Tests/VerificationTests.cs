@@ -1,0 +1,129 @@
+using System;
+using System.Linq;
+using Elrelio.Client.Data.Shared;
+using Elrelio.Client.Services.Sensor;
+using Elrelio.Client.UI.Components;
+using Elrelio.Client.UI.Controllers;
+using Elrelio.Client.Window;
+using Elrelio.Start;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+namespace Elrelio.Client.Tests
+{
+    /// <summary>Job 9: verification requests, sent and answered.</summary>
+    public class VerificationTests
+    {
+        private readonly ScenePlayer player = ScenePlayer.Shared;
+
+        [Fact]
+        public void RequestFromAParticipantRowIsSentAndToasted()
+        {
+            Open();
+            Printed.Run(player, "click MeetingsTab");
+            Assert.True(player.WaitFor(() => Row("Dana Whitfield") != null && Row("Priya Natarajan") != null));
+            // Priya isn't on the product, so her row has no verify button.
+            Assert.False(player.Do(() => ((GameObject)SceneTools.Get(Row("Priya Natarajan"), "verifyObject")).activeSelf));
+
+            string note = "We spoke at " + Guid.NewGuid().ToString("N")[..6];
+            OpenRequestForm();
+            Assert.Contains("[dropdown \"Video call\" of Video call | Phone call | E-mail | Chat message]", player.Screen());
+            player.Do(() =>
+            {
+                player.Commands.Run("pick Interaction \"Phone call\"");
+                player.Commands.Run($"type Note {note}");
+                player.Commands.Run("click VerifyRequestPanel/Send");
+            });
+            Assert.True(player.WaitFor(() => player.Screen().Contains("\"Verification request sent.\"")));
+            Assert.True(player.WaitFor(() => !player.Screen().Contains("Ask Dana Whitfield to verify")));
+            Assert.Contains($"asked dana.whitfield@elrelio.local to verify (Phone call: \"{note}\")", SensorConsole.Log());
+
+            // Without the Sensor the form stays open with a failure toast.
+            OpenRequestForm();
+            ConnectionTests.Services("stop-services.sh");
+            try
+            {
+                Printed.Run(player, "click VerifyRequestPanel/Send");
+                Assert.True(player.WaitFor(() => player.Screen().Contains("\"The verification request couldn't be sent.\"")));
+                Assert.Contains("Ask Dana Whitfield to verify", player.Screen());
+                Printed.Run(player, "click VerifyRequestPanel/Cancel");
+            }
+            finally
+            {
+                ConnectionTests.Services("start-services.sh");
+            }
+            Assert.True(player.WaitFor(() => SensorServiceProvider.IsConnected, 30));
+        }
+
+        [Fact]
+        public void ColleaguesRequestHoldsTheWindowAlertsAndIsAnswered()
+        {
+            Open();
+            Printed.Run(player, "permission notifications yes");
+            Assert.True(player.WaitFor(() => player.Scene.Verify.OpenRequests.Count == 0));
+            int before = Alerts();
+            SensorConsole.Send("verify priya.natarajan@elrelio.local");
+            Assert.True(player.WaitFor(() => player.Screen().Contains("\"Priya Natarajan asks you to confirm the video call was with you\"")));
+            Assert.Contains("Is this you?", player.Screen());
+
+            // The window is held open while the request waits; the OS alert repeats (VerifyAlertPeriod 5 s).
+            player.Do(() => player.Scene.ActivePanel.CloseMainPanel());
+            Assert.True(player.WaitFor(() => Alerts() >= before + 2, 15));
+            Assert.True(player.Do(() => ForcedWindowStateManager.Instance.IsLocked));
+            Assert.Contains("YesItsMe", player.Screen());
+
+            Printed.Run(player, "click YesItsMe");
+            Assert.True(player.WaitFor(() => player.Screen().Contains("\"You confirmed the video call with Priya Natarajan was you.\"")));
+            Assert.Contains("VerifyConfirmedPanel", player.Screen());
+            Assert.Contains("\"Thanks: you confirmed it was you.\"", player.Screen());
+            Assert.Matches(@"VerifyRequest -> 200 request [0-9a-f-]+ Verified", SensorConsole.Log());
+
+            Printed.Run(player, "click VerifyConfirmedPanel/Okay");
+            Assert.True(player.WaitFor(() => !player.Screen().Contains("VerifyConfirmedPanel")));
+            Assert.True(player.WaitFor(() => !player.Do(() => ForcedWindowStateManager.Instance.IsLocked)));
+        }
+
+        [Fact]
+        public void RequestPastItsExpiryShowsAsExpiredAndIsFetchedAgain()
+        {
+            Open();
+            SensorConsole.Send("verify lena.fischer@elrelio.local 0.05 Chat message");
+            Assert.True(player.WaitFor(() => player.Screen().Contains("\"Lena Fischer asks you to confirm the chat message was with you\"")));
+
+            Assert.True(player.WaitFor(() => player.Screen().Contains("\"The verification request expired.\"")));
+            Assert.True(player.WaitFor(() => !player.Screen().Contains("Is this you?")));
+            Assert.True(player.WaitFor(() => SensorConsole.Log().Contains("GetTinyNotificationById -> 200 Verification request")));
+            Assert.True(player.WaitFor(() => player.Scene.Notifications.Notifications.Last(n => n.Message.StartsWith("Lena Fischer asks")).VerifyData.StatusText == "Expired"));
+            Assert.Equal(VerificationStatus.Expired, player.Do(() => player.Scene.Notifications.Notifications.Last(n => n.Message.StartsWith("Lena Fischer asks")).VerifyData.VerificationStatus));
+            Assert.False(player.Do(() => ForcedWindowStateManager.Instance.IsLocked));
+        }
+
+        private void Open()
+        {
+            Assert.True(player.WaitFor(() => SensorServiceProvider.IsConnected && player.Scene.Notifications.HasLoadedNotifications));
+            player.Do(() => player.Scene.ActivePanel.ShowMainPanel());
+        }
+
+        /// <summary>The participant's row in the meeting panel.</summary>
+        private ParticipantObjectHandler Row(string name) => player.Do(() => player.Scene.Canvas.GetComponentsInChildren<ParticipantObjectHandler>()
+            .FirstOrDefault(r => r.UserData?.Name == name && r.GetComponentInParent<MeetingParticipantsController>() != null));
+
+        private void OpenRequestForm()
+        {
+            player.Do(() =>
+            {
+                var verify = (GameObject)SceneTools.Get(Row("Dana Whitfield"), "verifyObject");
+                if (!verify.activeInHierarchy)
+                {
+                    StandInInput.Click(Row("Dana Whitfield").ConfidenceObjectHandler.CollapseElement.gameObject);
+                }
+            });
+            Assert.True(player.WaitFor(() => ((GameObject)SceneTools.Get(Row("Dana Whitfield"), "verifyObject")).activeInHierarchy));
+            player.Do(() => StandInInput.Click((GameObject)SceneTools.Get(Row("Dana Whitfield"), "verifyObject")));
+            Assert.True(player.WaitFor(() => player.Screen().Contains("\"Ask Dana Whitfield to verify\"")));
+        }
+
+        private int Alerts() => Printed.Run(player, "notifications").Split('\n').Count(l => l.Contains("Urgent Verification Request from Priya Natarajan"));
+    }
+}
