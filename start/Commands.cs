@@ -22,6 +22,8 @@ namespace Elrelio.Start
   screen                          print the visible UI
   click <name>                    click an object (button, row, tab...); quotes are optional
   hover <name> [off]              move the pointer onto (or off) an object
+  drag <name> <dx> <dy>           drag an object by its handle that many pixels (y up) and drop it
+  window                          the window's position, size and click-through
   type <name> <text>              type into an input field (replaces its text); quote a name with spaces
   pick <name> <entry>             pick a dropdown entry (its text or its index)
   drop <file>...                  drop files on the window
@@ -33,7 +35,7 @@ namespace Elrelio.Start
   tray-click <item>               click a menu item (its index or label path, e.g. ""Show NIK Icon/Never"")
   notifications                   list the OS notifications sent
   notification-click              click the last OS notification
-  permission <kind> <yes|no>      answer the OS prompt or change the setting (notifications, location, screencapture)
+  permission <kind> <yes|no|reset> answer the OS prompt or change the setting (notifications, location, screencapture)
   location <latitude> <longitude> the OS delivers a location fix
   focus <on|off>                  the app gains or loses the focus
   urls                            the URLs opened in the browser
@@ -83,6 +85,14 @@ namespace Elrelio.Start
                         bool off = rest.Length > 1 && rest[^1] == "off";
                         StandInInput.Hover(Find(string.Join(" ", off ? rest[..^1] : rest)), !off);
                         break;
+                    case "drag":
+                        GameObject handle = Find(Arg(rest, 0));
+                        Vector2 from = StandInInput.WorldRect(handle).center;
+                        StandInInput.Drag(handle, from, from + new Vector2(Number(Arg(rest, 1)), Number(Arg(rest, 2))));
+                        break;
+                    case "window":
+                        Say($"window at {scene.Window.windowPosition}, size {scene.Window.windowSize}, click-through {(scene.Window.isClickThrough ? "on" : "off")}");
+                        break;
                     case "type": TypeInto(Find(Arg(rest, 0)), string.Join(" ", rest.Skip(1))); break;
                     case "pick": Pick(Find(Arg(rest, 0)), string.Join(" ", rest.Skip(1))); break;
                     case "drop": Say(scene.Window.StandInDropFiles(Files(rest)) ? "dropped" : "the window doesn't accept drops now"); break;
@@ -102,7 +112,7 @@ namespace Elrelio.Start
                     case "tray-click": Check(Native.MNT_StandIn_ClickMenuItem(string.Join(" ", rest))); break;
                     case "notifications": Console.Write(Native.Text(Native.MNT_StandIn_ListNotifications())); break;
                     case "notification-click": Check(Native.MNT_StandIn_ClickLastNotification()); break;
-                    case "permission": Check(Native.MNT_StandIn_AnswerPermission(Arg(rest, 0), Yes(Arg(rest, 1)) ? 1 : 0)); break;
+                    case "permission": Check(Native.MNT_StandIn_AnswerPermission(Arg(rest, 0), Arg(rest, 1) == "reset" ? -1 : Yes(Arg(rest, 1)) ? 1 : 0)); break;
                     case "location":
                         Check(Native.MNT_StandIn_DeliverLocation(double.Parse(Arg(rest, 0), System.Globalization.CultureInfo.InvariantCulture),
                             double.Parse(Arg(rest, 1), System.Globalization.CultureInfo.InvariantCulture)));
@@ -122,6 +132,8 @@ namespace Elrelio.Start
         }
 
         private static void Say(string text) => Console.WriteLine(text);
+
+        private static float Number(string word) => float.Parse(word, System.Globalization.CultureInfo.InvariantCulture);
 
         private static bool Yes(string word) => word is "yes" or "on" or "allow" or "1" or "true" or "granted";
 
@@ -369,7 +381,7 @@ namespace Elrelio.Start
     }
 
     /// <summary>The MacNativeTools stand-in's calls for the user and the OS.</summary>
-    internal static class Native
+    public static class Native
     {
         private const string Library = "MacNativeTools";
 

@@ -328,7 +328,7 @@ namespace Elrelio.Start
             Wire((UnityEngine.Events.UnityEventBase)Get(Get(h.Tray, "showSignal"), "Action"), h.ActivePanel, nameof(ActivePanelController.ShowMainPanel));
             Set(Get(h.Tray, "hideSignal"), "Name", "Hide NIK");
             Wire((UnityEngine.Events.UnityEventBase)Get(Get(h.Tray, "hideSignal"), "Action"), h.ActivePanel, nameof(ActivePanelController.CloseMainPanel));
-            object resetPosition = New(typeof(TrayManager), "TrayAction", ("Name", "Reset Window Position"));
+            object resetPosition = New(typeof(TrayManager), "TrayAction", ("Name", "Reset Window Position"), ("DevOnly", true));
             Wire((UnityEngine.Events.UnityEventBase)Get(resetPosition, "Action"), dragManager, nameof(WindowDragManager.ResetToDefaults));
             object quit = New(typeof(TrayManager), "TrayAction", ("Name", "Quit"));
             ((UnityEngine.Events.UnityEvent)Get(quit, "Action")).AddListener(WindowVisibilityManager.Quit);
@@ -1119,7 +1119,7 @@ namespace Elrelio.Start
             Set(panel, "notificationHandler", Handler("NotificationsPermission", "Notifications", nameof(PermissionsDataController.RequestNotificationPermission)));
             Set(panel, "locationHandler", Handler("LocationPermission", "Location", nameof(PermissionsDataController.RequestLocationPermission)));
 
-            var launch = Add<PermissionsPanelLaunch>("PermissionsLaunch", content);
+            var launch = Add<PermissionsPanelLaunch>("PermissionsLaunch", data.transform);
             Set(launch, "playerPrefsKey", "PermissionsViewed");
             Set(launch, "version", "1");
             Set(launch, "permissionsDataController", data);

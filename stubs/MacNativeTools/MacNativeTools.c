@@ -594,12 +594,34 @@ EXPORT int MNT_StandIn_ClickLastNotification(void)
     return MNT_OK;
 }
 
+// Back to not asked yet; the location delegate hears of it as macOS tells it.
+static int resetPermission(const char *kind)
+{
+    announce("permission reset", kind);
+    if (strcmp(kind, "notifications") == 0)
+        notificationAuth = 0;
+    else if (strcmp(kind, "location") == 0)
+    {
+        locationAuth = 0;
+        if (locationAuthChanged)
+            locationAuthChanged(0);
+    }
+    else if (strcmp(kind, "screencapture") == 0)
+        screenCaptureAllowed = 0;
+    else
+        return MNT_ERR_INVALID_ARGUMENT;
+    return MNT_OK;
+}
+
 // The user answers the OS's prompt, or changes the setting: kind is "notifications", "location"
-// or "screencapture". A pending request is answered through its callback.
+// or "screencapture". A pending request is answered through its callback. A negative answer
+// resets the setting to not asked yet, as the OS's privacy reset does.
 EXPORT int MNT_StandIn_AnswerPermission(const char *kind, int granted)
 {
     if (!kind)
         return MNT_ERR_INVALID_ARGUMENT;
+    if (granted < 0)
+        return resetPermission(kind);
     granted = granted != 0;
     int known = strcmp(kind, "notifications") == 0 || strcmp(kind, "location") == 0 || strcmp(kind, "screencapture") == 0;
     if (!known)

@@ -70,9 +70,9 @@ namespace Elrelio.Client.Window.Dragging
         
         void OnDisable()
         {
-            // Ends the drag only when the manager reports this object as its current target, so
-            // disabling an unrelated handle leaves other drags alone.
-            if (dragManager != null && dragManager.DraggingTarget == this)
+            // Ends the drag only when the manager reports this handle's target as its current
+            // target, so disabling an unrelated handle leaves other drags alone.
+            if (dragManager != null && dragManager.DraggingTarget == dragTarget)
             {
                 dragManager.EndDrag();
             }

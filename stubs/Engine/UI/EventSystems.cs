@@ -344,6 +344,7 @@ namespace UnityEngine.EventSystems
         public static void Hover(GameObject go, bool inside)
         {
             Vector2 position = WorldRect(go).center;
+            Input.SetMousePosition(inside ? position : new Vector2(-1, -1));
             MoveTo(inside ? go : null, NewEvent(position, PointerEventData.InputButton.Left));
         }
 
