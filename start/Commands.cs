@@ -38,6 +38,7 @@ namespace Elrelio.Start
   permission <kind> <yes|no|reset> answer the OS prompt or change the setting (notifications, location, screencapture)
   location <latitude> <longitude> the OS delivers a location fix
   focus <on|off>                  the app gains or loses the focus
+  close                           the user quits the app from the OS (Cmd+Q, the Dock): the OS asks it to quit
   urls                            the URLs opened in the browser
   wait <seconds>                  let the program run before the next command
   help                            this text
@@ -118,6 +119,7 @@ namespace Elrelio.Start
                             double.Parse(Arg(rest, 1), System.Globalization.CultureInfo.InvariantCulture)));
                         break;
                     case "focus": StandInPlayer.SendApplicationFocus(Yes(Arg(rest, 0))); break;
+                    case "close": Application.Quit(); break;
                     case "urls": StandInPlayer.OpenedUrls.ForEach(u => Say(u)); break;
                     case "wait": waitUntil = Time.realtimeSinceStartupAsDouble + double.Parse(Arg(rest, 0), System.Globalization.CultureInfo.InvariantCulture); break;
                     case "help": Say(Help); break;

@@ -67,7 +67,7 @@ namespace Elrelio.Client.Tests
             try
             {
                 player.Do(() => player.Commands.Run("drag Signal -3000 0"));
-                Assert.True(player.WaitFor(() => dragManager.DockState.x && !dragManager.DockState.y && player.Scene.Window.windowPosition.x == 0)));
+                Assert.True(player.WaitFor(() => dragManager.DockState.x && !dragManager.DockState.y && player.Scene.Window.windowPosition.x == 0));
                 Assert.Equal(1, player.Do(() => PlayerPrefs.GetInt("WindowDragRect.A")));
                 Assert.Equal(0f, player.Do(() => PlayerPrefs.GetFloat("WindowDragRect.X")));
             }
