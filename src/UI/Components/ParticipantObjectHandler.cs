@@ -117,7 +117,7 @@ namespace Elrelio.Client.UI.Components
         /// </summary>
         private bool ShouldShowReportButtons()
         {
-            return UserData.UserId != BOT_USERID && !UserData.IsSocial && (UserData.StatusFlags & DEEPFAKE_MASK) == 0;
+            return UserData.UserId != BOT_USERID && !UserData.IsSocial && (UserData.StatusFlags.GetValueOrDefault() & DEEPFAKE_MASK) == 0;
         }
 
         private void ReloadImages()
