@@ -30,6 +30,8 @@ namespace Elrelio.Sensor
         private readonly List<JToken> locations = new List<JToken>();
         private int shippedLogs;
         private int emailCount;
+        /// <summary>Meeting times count from the Sensor's start, so a meeting keeps its times (and key) across refreshes.</summary>
+        private readonly DateTime started = DateTime.Now;
 
         public Sensor(JObject data, PipeClient pipe, BlobStore blobs)
         {
@@ -150,8 +152,8 @@ namespace Elrelio.Sensor
         }
 
         /// <summary>
-        /// Times are given relative to now and kept within their day (today plus Day), so the
-        /// meeting in progress and the one later today stay today at any hour.
+        /// Times are given relative to the Sensor's start and kept within their day (today plus
+        /// Day), so the meeting in progress and the one later today stay today at any hour.
         /// </summary>
         private Reply Meetings()
         {
@@ -159,7 +161,7 @@ namespace Elrelio.Sensor
             foreach (JToken m in data["Meetings"])
             {
                 DateTime day = DateTime.Today.AddDays((int)m["Day"]);
-                DateTime start = DateTime.Now.AddDays((int)m["Day"]).AddMinutes((double)m["StartMinutes"]);
+                DateTime start = started.AddDays((int)m["Day"]).AddMinutes((double)m["StartMinutes"]);
                 start = start < day ? day : start > day.AddMinutes(1439) ? day.AddMinutes(1439) : start;
                 meetings.Add(new JObject
                 {
@@ -222,7 +224,13 @@ namespace Elrelio.Sensor
                 return new Reply(404, null, "no such user confidence " + userConfidenceId);
             }
             person["UserFlags"] = long.Parse(flag);
-            return Ok(person, $"{person["EmailAddress"]} flags {flag}");
+            // The user's override decides the status: 1 trusted (green), 2 suspicious (red).
+            JToken status = data["Overrides"][flag];
+            if (status != null)
+            {
+                person.Merge(status);
+            }
+            return Ok(person, $"{person["EmailAddress"]} flags {flag} {person["Status"]}");
         }
 
         // ---------- notifications and verification ----------
@@ -411,7 +419,8 @@ namespace Elrelio.Sensor
                     case null:
                         return "";
                     case "email" when arg.Length > 0:
-                        return Email(arg);
+                        string[] email = arg.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+                        return Email(email[0], email.Length > 1 ? double.Parse(email[1]) : (double)data["EmailEvaluationSeconds"]);
                     case "outlook" when arg.Length > 0:
                         return "OutlookStatus " + arg + ": " + pipe.Send(PipeClient.OutlookStatus, new { Status = arg });
                     case "verify" when arg.Length > 0:
@@ -425,7 +434,7 @@ namespace Elrelio.Sensor
                         return "UnregisteredDevice: " + pipe.Send(PipeClient.UnregisteredDevice, device);
                     default:
                         return (parts[0] == "help" ? "" : $"not a command: {line}\n") + "commands:\n" +
-                            "  email <sender address>       an e-mail from this sender is opened in Outlook\n" +
+                            "  email <sender address> [s]   an e-mail from this sender is opened in Outlook (its result in s seconds)\n" +
                             "  outlook <status>             Outlook's add-in reports its status\n" +
                             "  verify <address> [minutes] [type]  a colleague asks this user to verify an interaction (expiring in minutes)\n" +
                             "  notify <title> [| message]   a new notification for this user\n" +
@@ -436,7 +445,7 @@ namespace Elrelio.Sensor
         }
 
         /// <summary>Outlook selected an e-mail: first the empty answer (loading), then the sender's result.</summary>
-        private string Email(string sender)
+        private string Email(string sender, double seconds)
         {
             var request = new JObject
             {
@@ -450,7 +459,7 @@ namespace Elrelio.Sensor
             JObject person = Lookup(sender);
             person["EventId"] = request["Identifier"];
             string first = pipe.Send(PipeClient.Confidences, new { Request = request, Response = (string)null });
-            Task.Delay(TimeSpan.FromSeconds((double)data["EmailEvaluationSeconds"])).ContinueWith(_ =>
+            Task.Delay(TimeSpan.FromSeconds(seconds)).ContinueWith(_ =>
             {
                 string response = new JArray(person).ToString(Formatting.None);
                 Console.WriteLine($"{request["Identifier"]}: {sender} {person["Status"]}; Confidences {pipe.Send(PipeClient.Confidences, new { Request = request, Response = response })}");
