@@ -196,11 +196,17 @@ namespace Elrelio.Sensor
                 person = (JObject)data["Unknown"].DeepClone();
                 person["Name"] = email;
                 person["EmailAddress"] = email;
-                person["UserId"] = Guid.NewGuid().ToString();
-                person["UserConfidenceId"] = Guid.NewGuid().ToString();
+                // Ids from the address, so they stay the same when the Sensor restarts.
+                person["UserId"] = IdOf("user " + email).ToString();
+                person["UserConfidenceId"] = IdOf("confidence " + email).ToString();
                 people.Add(person);
             }
             return (JObject)person.DeepClone();
+        }
+
+        private static Guid IdOf(string text)
+        {
+            return new Guid(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(text.ToLowerInvariant())));
         }
 
         private Reply Evaluate(JToken body)
