@@ -39,6 +39,11 @@ namespace Elrelio.Sensor
             this.pipe = pipe;
             this.blobs = blobs;
             people = data["People"].Select(p => (JObject)p.DeepClone()).ToList();
+            // Every meeting participant has a confidence from the start, as the Sensor's own records would.
+            foreach (JToken participant in data["Meetings"].SelectMany(m => m["Participants"]))
+            {
+                Lookup((string)participant);
+            }
             foreach (JToken n in data["Notifications"])
             {
                 AddNotification(GenericType, (string)n["Title"], (string)n["Message"], null, DateTime.UtcNow.AddMinutes(-(double)n["MinutesAgo"]), (bool)n["Viewed"]);

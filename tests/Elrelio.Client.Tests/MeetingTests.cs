@@ -40,6 +40,7 @@ namespace Elrelio.Client.Tests
             Assert.True(player.WaitFor(() => player.Screen().Contains("Noah Brandt")));
             Assert.Contains("Dana Whitfield", player.Screen());
             player.Do(() => player.Commands.Run("type SearchBar"));
+            player.Do(() => player.Commands.Run("click NotEvaluatedHeader"));
         }
 
         [Fact]
