@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using Elrelio.Client.Data;
 using Elrelio.Client.Services.Contexts;
@@ -16,13 +14,12 @@ namespace Elrelio.Client.Tests
         [Fact]
         public void ChecksTheSelectedEmailsSenderAndReportsIt()
         {
-            Assert.True(player.WaitFor(() => player.Scene.Pipe.Pipe?.PipeState == Services.Pipes.NamedPipeServer.State.Connected));
             Assert.True(player.WaitFor(() =>
             {
                 player.Commands.Run("click Signal");
                 return player.Screen().Contains("E-mailTab");
             }));
-            Sensor("email pat.lee@mail.example 3");
+            SensorConsole.Send("email pat.lee@mail.example 3");
 
             Assert.True(player.WaitFor(() => player.Screen().Contains("Loading: \"Checking the sender...\"")));
             Assert.Equal(EmailDataController.UpdateSource.EmailSelection, player.Do(() => player.Scene.Email.LastUpdateSource));
@@ -41,18 +38,11 @@ namespace Elrelio.Client.Tests
             {
                 Assert.Contains(TestApp.Log, line => line.Contains($"{{\"id\":\"{id}\",\"Status\":\"2\"}}"));
             }
-            player.Do(() => EmailContext().DismissActiveEmail());
+            // Back to the meetings, as before.
+            player.Do(() => player.Commands.Run("click MeetingsTab"));
+            Assert.True(player.WaitFor(() => player.Scene.Contexts.ActiveContext is CurrentMeetingContext));
         }
 
         private EmailContext EmailContext() => player.Scene.Contexts.GetComponentsInChildren<EmailContext>(true)[0];
-
-        /// <summary>An action of another party, typed into the Sensor stand-in's console.</summary>
-        private static void Sensor(string command)
-        {
-            string state = Environment.GetEnvironmentVariable("ELRELIO_STATE") ?? Path.Combine(Path.GetTempPath(), "elrelio-sensor");
-            using var console = new FileStream(Path.Combine(state, "sensor.in"), FileMode.Open, FileAccess.Write);
-            byte[] line = System.Text.Encoding.UTF8.GetBytes(command + "\n");
-            console.Write(line, 0, line.Length);
-        }
     }
 }

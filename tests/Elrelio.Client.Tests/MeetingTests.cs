@@ -2,6 +2,10 @@ using System;
 using System.Linq;
 using Elrelio.Client.Data;
 using Elrelio.Client.Services.Contexts;
+using Elrelio.Client.UI.Components;
+using Elrelio.Client.UI.Controllers;
+using Elrelio.Start;
+using UnityEngine.EventSystems;
 using Xunit;
 
 namespace Elrelio.Client.Tests
@@ -35,26 +39,42 @@ namespace Elrelio.Client.Tests
             Assert.Equal(SignalState.Red, player.Do(() => MeetingContext().SignalState));
 
             player.Do(() => player.Commands.Run("type SearchBar elrelio"));
-            Assert.True(player.WaitFor(() => !player.Screen().Contains("Marcus Keller")));
-            player.Do(() => player.Commands.Run("click NotEvaluatedHeader"));
-            Assert.True(player.WaitFor(() => player.Screen().Contains("Noah Brandt")));
-            Assert.Contains("Dana Whitfield", player.Screen());
+            Assert.True(player.WaitFor(() => !player.Screen().Contains("Name: \"Marcus Keller\"")));
+            bool opened = player.Do(() => !player.Screen().Contains("Name: \"Noah Brandt\""));
+            if (opened)
+            {
+                player.Do(() => player.Commands.Run("click NotEvaluatedHeader"));
+            }
+            Assert.True(player.WaitFor(() => player.Screen().Contains("Name: \"Noah Brandt\"")));
+            Assert.Contains("Name: \"Dana Whitfield\"", player.Screen());
             player.Do(() => player.Commands.Run("type SearchBar"));
-            player.Do(() => player.Commands.Run("click NotEvaluatedHeader"));
+            if (opened)
+            {
+                player.Do(() => player.Commands.Run("click NotEvaluatedHeader"));
+            }
         }
 
         [Fact]
         public void ReportingAParticipantSendsTheFlagAndShowsTheReturnedStatus()
         {
             OpenCurrentMeeting();
-            Assert.True(player.WaitFor(() => player.Screen().Contains("guest@outside.example")));
-            string id = player.Do(() => player.Scene.Meetings.GetParticipants(MeetingContext().ActiveMeeting).First(p => p.EmailAddress == "guest@outside.example").UserConfidenceId);
-            player.Do(() => player.Commands.Run("click guest@outside.example"));
-            Assert.True(player.WaitFor(() => player.Screen().Contains("\"Mark as trusted\"")));
-            player.Do(() => player.Commands.Run("click Mark as trusted"));
+            Assert.True(player.WaitFor(() => Row("guest@outside.example") != null));
+            string id = player.Do(() => Row("guest@outside.example").UserData.UserConfidenceId);
+            // Other rows may be open too, so this row's own button is clicked.
+            var confirm = player.Do(() => ((ReportButton)SceneTools.Get(Row("guest@outside.example"), "greenButton")).gameObject);
+            player.Do(() =>
+            {
+                if (!confirm.activeInHierarchy)
+                {
+                    StandInInput.Click(Row("guest@outside.example").ConfidenceObjectHandler.CollapseElement.gameObject);
+                }
+            });
+            Assert.True(player.WaitFor(() => confirm.activeInHierarchy && player.Screen().Contains("\"Mark as trusted\"")));
+            player.Do(() => StandInInput.Click(confirm));
 
-            Assert.True(player.WaitFor(() => player.Screen().Contains("Status: \"Trusted by you\"")));
-            Assert.Contains("\"Marked as trusted\"", player.Screen());
+            // The row itself is read: a window mode left by other tests may hide the panel.
+            Assert.True(player.WaitFor(() => Text(Row("guest@outside.example").ConfidenceObjectHandler, "signalStatusText") == "Trusted by you"));
+            Assert.Equal("Marked as trusted", player.Do(() => Text(SceneTools.Get(Row("guest@outside.example"), "greenButton"), "text")));
             lock (TestApp.Log)
             {
                 Assert.Contains(TestApp.Log, line => line.Contains($"{{\"id\":\"{id}\",\"Status\":\"1\"}}"));
@@ -71,6 +91,12 @@ namespace Elrelio.Client.Tests
                 return player.Screen().Contains("SelectedMeeting");
             }));
         }
+
+        /// <summary>The participant's row in the meeting panel.</summary>
+        private ParticipantObjectHandler Row(string email) => player.Do(() => player.Scene.Canvas.GetComponentsInChildren<ParticipantObjectHandler>()
+            .FirstOrDefault(r => r.UserData?.EmailAddress == email && r.GetComponentInParent<MeetingParticipantsController>() != null));
+
+        private static string Text(object owner, string field) => ((TMPro.TMP_Text)SceneTools.Get(owner, field)).text;
 
         private CurrentMeetingContext MeetingContext() => player.Scene.Contexts.GetComponentsInChildren<CurrentMeetingContext>(true)[0];
     }
