@@ -73,7 +73,7 @@ namespace Elrelio.Client.Tests
             player.Do(() => StandInInput.Click(confirm));
 
             // The row itself is read: a window mode left by other tests may hide the panel.
-            Assert.True(player.WaitFor(() => Text(Row("guest@outside.example").ConfidenceObjectHandler, "signalStatusText") == "Trusted by you"));
+            Assert.True(player.WaitFor(() => Row("guest@outside.example") is { } row && Text(row.ConfidenceObjectHandler, "signalStatusText") == "Trusted by you"));
             Assert.Equal("Marked as trusted", player.Do(() => Text(SceneTools.Get(Row("guest@outside.example"), "greenButton"), "text")));
             lock (TestApp.Log)
             {
