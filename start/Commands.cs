@@ -40,6 +40,7 @@ namespace Elrelio.Start
   focus <on|off>                  the app gains or loses the focus
   close                           the user quits the app from the OS (Cmd+Q, the Dock): the OS asks it to quit
   urls                            the URLs opened in the browser
+  gpu <ok|fail>                   the graphics device works or is lost
   wait <seconds>                  let the program run before the next command
   help                            this text
   quit                            quit the program";
@@ -121,6 +122,7 @@ namespace Elrelio.Start
                     case "focus": StandInPlayer.SendApplicationFocus(Yes(Arg(rest, 0))); break;
                     case "close": Application.Quit(); break;
                     case "urls": StandInPlayer.OpenedUrls.ForEach(u => Say(u)); break;
+                    case "gpu": ComputeBuffer.StandInFail = Arg(rest, 0) == "fail"; break;
                     case "wait": waitUntil = Time.realtimeSinceStartupAsDouble + double.Parse(Arg(rest, 0), System.Globalization.CultureInfo.InvariantCulture); break;
                     case "help": Say(Help); break;
                     case "quit": Elrelio.Client.Window.WindowVisibilityManager.Quit(); break;
@@ -288,7 +290,7 @@ namespace Elrelio.Start
 
         /// <summary>
         /// The visible UI as indented text: each active object that would be drawn (text, image
-        /// with a sprite or a colour, button, input field), with its text and whether it can be
+        /// with a sprite or a colour, texture, button, input field), with its text and whether it can be
         /// clicked. Objects that draw nothing appear only as the parents of those that do.
         /// </summary>
         public static string Screen(GameObject root)
@@ -348,6 +350,12 @@ namespace Elrelio.Start
             if (image != null && image.enabled && (image.sprite != null || image.color.a > 0))
             {
                 parts.Add(image.sprite != null ? "[image " + image.sprite.name + "]" : $"[image #{(int)(image.color.r * 255):X2}{(int)(image.color.g * 255):X2}{(int)(image.color.b * 255):X2}]");
+            }
+            var raw = go.GetComponent<RawImage>();
+            if (raw != null && raw.enabled && raw.texture is Texture2D texture && texture.isReadable)
+            {
+                Color32[] pixels = texture.GetPixels32();
+                parts.Add($"[texture {texture.width}x{texture.height}, {100 * pixels.Count(p => p.a > 0) / Math.Max(1, pixels.Length)}% painted]");
             }
             var input = go.GetComponent<TMP_InputField>();
             if (input != null)

@@ -92,7 +92,7 @@ namespace Elrelio.Sensor
             JToken exception = e["exception"]?["values"]?.LastOrDefault();
             if (exception != null)
             {
-                text += $" exception=\"{exception["type"]}: {exception["value"]}\"";
+                text += $" exception=\"{exception["type"]}: {exception["value"]}\" handled={exception["mechanism"]?["handled"]}";
             }
             return text;
         }

@@ -67,6 +67,7 @@ namespace UnityEngine
             {
                 Console.WriteLine(text);
             }
+            Application.RaiseLogMessage(text, "", logType);
         }
 
         public void LogException(Exception exception, Object context)
@@ -75,6 +76,7 @@ namespace UnityEngine
             {
                 Console.WriteLine(exception.ToString());
             }
+            Application.RaiseLogMessage(exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);
         }
     }
 

@@ -62,6 +62,16 @@ namespace UnityEngine
 
         public static event Action quitting;
 
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
+        // Raised by the player log for every line, on the thread that logged it.
+        public static event LogCallback logMessageReceivedThreaded;
+
+        internal static void RaiseLogMessage(string condition, string stackTrace, LogType type)
+        {
+            logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
+        }
+
         public static string productName => productNameValue;
 
         public static string companyName => companyNameValue;

@@ -28,7 +28,32 @@ namespace Sentry.Unity
             {
                 return null;
             }
-            return global::Sentry.SentrySdk.Init(options);
+            IDisposable sdk = global::Sentry.SentrySdk.Init(options);
+            // As the Unity SDK's logging integrations: logged exceptions and errors become events.
+            Debug.unityLogger.logHandler = new ExceptionCapture(Debug.unityLogger.logHandler);
+            Application.logMessageReceivedThreaded += (condition, stackTrace, type) =>
+            {
+                if (type == LogType.Error || type == LogType.Assert)
+                {
+                    global::Sentry.SentrySdk.CaptureMessage(condition, SentryLevel.Error);
+                }
+            };
+            return sdk;
+        }
+
+        private sealed class ExceptionCapture : ILogHandler
+        {
+            private readonly ILogHandler next;
+
+            public ExceptionCapture(ILogHandler next) => this.next = next;
+
+            public void LogFormat(LogType logType, UnityEngine.Object context, string format, params object[] args) => next.LogFormat(logType, context, format, args);
+
+            public void LogException(Exception exception, UnityEngine.Object context)
+            {
+                global::Sentry.SentrySdk.CaptureException(exception);
+                next.LogException(exception, context);
+            }
         }
     }
 
