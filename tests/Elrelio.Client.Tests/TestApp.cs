@@ -31,7 +31,7 @@ namespace Elrelio.Client.Tests
             File.WriteAllText(Path.Combine(streaming, "Elrelio.Client.config.json"),
                 "{\"DebugLogging\": false, \"VerifyAlertPeriod\": 10, \"UseDevTray\": true}");
             File.WriteAllText(Path.Combine(Root, "Elrelio.Client.config.json"),
-                "{\"DebugLogging\": true, \"VerifyAlertPeriod\": 5}");
+                "{\"DebugLogging\": true, \"VerifyAlertPeriod\": 5, \"GpuFaultRecovery\": false, \"Sentry\": {\"Dsn\": \"https://publickey@localhost:59776/1\"}}");
             File.WriteAllText(Path.Combine(data, "Elrelio.Client.config.json"), "{ \"QueryLocation\": false, ");
             StandInPlayer.Configure(dataPath: data, persistentDataPath: Root, temporaryCachePath: Path.Combine(Root, "cache"),
                 streamingAssetsPath: streaming, productName: "Elrelio", companyName: "Elrelio", version: "1.0.0");
