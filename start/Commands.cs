@@ -41,6 +41,7 @@ namespace Elrelio.Start
   close                           the user quits the app from the OS (Cmd+Q, the Dock): the OS asks it to quit
   urls                            the URLs opened in the browser
   gpu <ok|fail>                   the graphics device works or is lost
+  stall <seconds>                 the app's main thread stops answering for a while
   wait <seconds>                  let the program run before the next command
   help                            this text
   quit                            quit the program";
@@ -123,6 +124,7 @@ namespace Elrelio.Start
                     case "close": Application.Quit(); break;
                     case "urls": StandInPlayer.OpenedUrls.ForEach(u => Say(u)); break;
                     case "gpu": ComputeBuffer.StandInFail = Arg(rest, 0) == "fail"; break;
+                    case "stall": System.Threading.Thread.Sleep(TimeSpan.FromSeconds(double.Parse(Arg(rest, 0), System.Globalization.CultureInfo.InvariantCulture))); break;
                     case "wait": waitUntil = Time.realtimeSinceStartupAsDouble + double.Parse(Arg(rest, 0), System.Globalization.CultureInfo.InvariantCulture); break;
                     case "help": Say(Help); break;
                     case "quit": Elrelio.Client.Window.WindowVisibilityManager.Quit(); break;

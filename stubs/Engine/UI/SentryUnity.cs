@@ -38,7 +38,44 @@ namespace Sentry.Unity
                     global::Sentry.SentrySdk.CaptureMessage(condition, SentryLevel.Error);
                 }
             };
+            new GameObject("SentryMonoBehaviour").AddComponent<AnrWatchdog>();
             return sdk;
+        }
+
+        /// <summary>
+        /// As the Unity SDK's ANR integration: the main thread ticks every frame; a background
+        /// thread reports once when it has not ticked for 5 s, and again after it ticks anew.
+        /// </summary>
+        private sealed class AnrWatchdog : MonoBehaviour
+        {
+            private const int TimeoutMs = 5000;
+            private static long lastTick;
+
+            private void Awake()
+            {
+                new System.Threading.Thread(Watch) { IsBackground = true, Name = "Sentry ANR" }.Start();
+            }
+
+            private void Update()
+            {
+                System.Threading.Interlocked.Exchange(ref lastTick, Environment.TickCount64);
+            }
+
+            private static void Watch()
+            {
+                bool reported = false;
+                while (true)
+                {
+                    System.Threading.Thread.Sleep(500);
+                    long tick = System.Threading.Interlocked.Read(ref lastTick);
+                    bool stalled = tick != 0 && Environment.TickCount64 - tick >= TimeoutMs;
+                    if (stalled && !reported)
+                    {
+                        global::Sentry.SentrySdk.CaptureException(new Integrations.ApplicationNotRespondingException($"Application not responding for at least {TimeoutMs} ms."));
+                    }
+                    reported = stalled;
+                }
+            }
         }
 
         private sealed class ExceptionCapture : ILogHandler
