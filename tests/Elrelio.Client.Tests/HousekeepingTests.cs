@@ -38,7 +38,8 @@ namespace Elrelio.Client.Tests
             const string images = "https://localhost:59776/images/";
             Assert.True(player.WaitFor(() => Services.Sensor.SensorServiceProvider.IsConnected));
             Assert.True(LogsAndAdminPageTests.OpenMainPanel(player));
-            Assert.True(player.WaitFor(() => player.Screen().Contains("[image Sprite " + images)));
+            player.Do(() => player.Commands.Run("click MeetingsTab"));
+            Assert.True(player.WaitFor(() => player.Screen().Contains("[image Sprite " + images)), player.Screen());
             Sprite shown = player.Do(() => player.Scene.Canvas.GetComponentsInChildren<Image>()
                 .Select(i => i.sprite).First(s => s != null && s.name.StartsWith("Sprite " + images)));
 
