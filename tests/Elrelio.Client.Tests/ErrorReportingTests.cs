@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Threading;
 using Elrelio.Client.Services.Logging;
 using Elrelio.Client.Services.Sensor;
 using Xunit;
@@ -24,8 +22,8 @@ namespace Elrelio.Client.Tests
             player.Do(() => logger.LogException(new InvalidOperationException("Broken " + id)));
 
             // The log prefix is stripped by the project's processor; the exception is marked handled.
-            Assert.True(SensorLog.WaitFor($"[sentry] event level=error environment=local message=\"[{nameof(ErrorReportingTests)}] Something failed {id}\""));
-            Assert.True(SensorLog.WaitFor($"exception=\"System.InvalidOperationException: Broken {id}\" handled=True"));
+            Assert.True(player.WaitFor(() => SensorConsole.Log().Contains($"[sentry] event level=error environment=local message=\"[{nameof(ErrorReportingTests)}] Something failed {id}\"")));
+            Assert.True(player.WaitFor(() => SensorConsole.Log().Contains($"exception=\"System.InvalidOperationException: Broken {id}\" handled=True")));
         }
 
         private static string Environment()
@@ -33,28 +31,6 @@ namespace Elrelio.Client.Tests
             string environment = null;
             Sentry.Unity.SentrySdk.ConfigureScope(scope => environment = scope.Environment);
             return environment;
-        }
-    }
-
-    /// <summary>The Sensor stand-in's log, where it prints what it receives.</summary>
-    internal static class SensorLog
-    {
-        private static string Path => System.IO.Path.Combine(System.Environment.GetEnvironmentVariable("ELRELIO_STATE")
-            ?? System.IO.Path.Combine(System.IO.Path.GetTempPath(), "elrelio-sensor"), "sensor.log");
-
-        public static bool WaitFor(string text, double seconds = 20)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (DateTime.UtcNow < end)
-            {
-                using var reader = new StreamReader(new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-                if (reader.ReadToEnd().Contains(text))
-                {
-                    return true;
-                }
-                Thread.Sleep(100);
-            }
-            return false;
         }
     }
 }

@@ -1,3 +1,4 @@
+using Elrelio.Client.UI.Controllers;
 using UnityEngine;
 using Xunit;
 
@@ -16,9 +17,9 @@ namespace Elrelio.Client.Tests
 
             player.Do(() => player.Commands.Run("click SendLogs"));
 
-            Assert.True(player.WaitFor(() => player.Screen().Contains("\"Logs sent. Thank you.\"")));
-            Assert.True(SensorLog.WaitFor("POST /Logs -> 200 logs received"));
-            Assert.True(SensorLog.WaitFor("message=\"User sent logs\""));
+            Assert.True(player.WaitFor(() => player.Screen().Contains("\"Logs sent. Thank you.\"")), player.Screen());
+            Assert.True(player.WaitFor(() => SensorConsole.Log().Contains("POST /Logs -> 200 logs received")));
+            Assert.True(player.WaitFor(() => SensorConsole.Log().Contains("message=\"User sent logs\"")));
         }
 
         [Fact]
@@ -32,14 +33,22 @@ namespace Elrelio.Client.Tests
             Assert.True(player.WaitFor(() => StandInPlayer.OpenedUrls.Contains("https://admin.elrelio.local/portal")));
         }
 
-        /// <summary>Clicks the signal badge until the main panel shows (the badge plays its intro first).</summary>
+        /// <summary>
+        /// Clicks the signal badge until the main panel shows (the badge plays its intro first), and
+        /// closes a popup left over it (the first-run permissions panel, another test's).
+        /// </summary>
         internal static bool OpenMainPanel(ScenePlayer player) => player.WaitFor(() =>
         {
-            if (!player.Screen().Contains("SendLogs"))
+            string screen = player.Screen();
+            if (!screen.Contains("SendLogs"))
             {
                 player.Commands.Run("click Signal");
             }
-            return player.Screen().Contains("SendLogs");
+            else if (!screen.Contains("SendLogs: [image #383D4C] [button, clickable]"))
+            {
+                player.Scene.Canvas.GetComponentsInChildren<PopupPanelsController>()[0].HideAllPopups();
+            }
+            return player.Screen().Contains("SendLogs: [image #383D4C] [button, clickable]");
         });
     }
 }
