@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Elrelio.Client.UI.Components;
+using Elrelio.Client.UI.Controllers;
 using Elrelio.Client.Utility;
 using UnityEngine;
 using UnityEngine.UI;
@@ -36,20 +38,35 @@ namespace Elrelio.Client.Tests
         public void ProfilePicturesAreDownloadedCachedAndShownAndABrokenOneIsReported()
         {
             const string images = "https://localhost:59776/images/";
-            Assert.True(player.WaitFor(() => Services.Sensor.SensorServiceProvider.IsConnected));
             Assert.True(LogsAndAdminPageTests.OpenMainPanel(player));
             player.Do(() => player.Commands.Run("click MeetingsTab"));
-            Assert.True(player.WaitFor(() => player.Screen().Contains("[image Sprite " + images)), player.Screen());
-            Sprite shown = player.Do(() => player.Scene.Canvas.GetComponentsInChildren<Image>()
-                .Select(i => i.sprite).First(s => s != null && s.name.StartsWith("Sprite " + images)));
+            Assert.True(player.WaitFor(() => Row() != null), player.Screen());
+            ParticipantObjectHandler row = Row();
+            UriImage avatar = row.ConfidenceObjectHandler.AvatarImage;
+            // A URL of its own, so no earlier request (made while another test had the Sensor stopped) is reused.
+            string test = "?test=" + Guid.NewGuid().ToString("N");
+            string url = images + "5d1c0a52-7f3e-4b8a-9c21-0a1b2c3d4e03.png" + test;
+            try
+            {
+                player.Do(() => avatar.SetUrl(url));
+                Assert.True(player.WaitFor(() => avatar.GetComponent<Image>().sprite?.name == "Sprite " + url));
+                Sprite shown = player.Do(() => avatar.GetComponent<Image>().sprite);
 
-            var again = Request(new Uri(shown.name.Substring("Sprite ".Length)));
-            var broken = Request(new Uri(images + "removed.png"));
+                var again = Request(new Uri(url));
+                var broken = Request(new Uri(images + "removed.png" + test));
 
-            Assert.Same(shown, again.Sprite);
-            Assert.Null(broken);
-            Assert.True(Logged($"[ImageCache] Error retrieving image from {images}removed.png: Result ProtocolError, Code 404"));
+                Assert.Same(shown, again.Sprite);
+                Assert.Null(broken);
+                Assert.True(Logged($"[ImageCache] Error retrieving image from {images}removed.png{test}: Result ProtocolError, Code 404"));
+            }
+            finally
+            {
+                player.Do(() => avatar.SetUrl(row.UserData.ProfileImageUrl));
+            }
         }
+
+        private ParticipantObjectHandler Row() => player.Do(() => player.Scene.Canvas.GetComponentsInChildren<ParticipantObjectHandler>()
+            .FirstOrDefault(r => r.UserData != null && r.GetComponentInParent<MeetingParticipantsController>() != null));
 
         private Texture2DSpritePair Request(Uri uri)
         {
