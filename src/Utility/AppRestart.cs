@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using Elrelio.Client.Services.Logging;
 using Elrelio.Client.Window;
@@ -15,7 +16,8 @@ namespace Elrelio.Client.Utility
 
         public static void RestartApp()
         {
-            var args = Environment.GetCommandLineArgs().Skip(1);
+            // Run through the dotnet host, the first argument is the program itself and stays.
+            var args = Environment.GetCommandLineArgs().Skip(Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet" ? 0 : 1);
             logger.Log("Restarting the app");
             Process.Start(new ProcessStartInfo(Environment.ProcessPath, args) { UseShellExecute = false });
             WindowVisibilityManager.Quit();
