@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Elrelio.Client.Services.Sensor;
 using Xunit;
 
@@ -28,7 +29,8 @@ namespace Elrelio.Client.Tests
             Printed.Run(player, "notification-click");
             int unread = player.Do(() => player.Scene.Notifications.Notifications.Count(n => !n.Viewed));
             Assert.True(player.WaitFor(() => player.Screen().Contains($"\"{unread} unread\"")));
-            Assert.Matches($"Title: \"{title}\"\\s+Message: \"The badge readers restart at noon.\"\\s+Time: \"[^\"]+\"\\s+Tag: \\[image #383D4C\\]\\s+Icon: \\[image #FFFFFF\\]\\s+Label: \"System\"", player.Screen());
+            // The list draws only the rows in view, so the new row shows once the panel has opened.
+            Assert.True(player.WaitFor(() => Regex.IsMatch(player.Screen(), $"Title: \"{title}\"\\s+Message: \"The badge readers restart at noon.\"\\s+Time: \"[^\"]+\"\\s+Tag: \\[image #383D4C\\]\\s+Icon: \\[image #FFFFFF\\]\\s+Label: \"System\"")), player.Screen());
 
             // Expanding it marks it viewed.
             Printed.Run(player, $"click \"{title}\"");

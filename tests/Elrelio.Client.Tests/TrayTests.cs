@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using Elrelio.Client.Data;
 using Elrelio.Client.Services.Clipboard;
+using Elrelio.Client.Services.Contexts;
 using Elrelio.Client.UI.Controllers;
 using Elrelio.Client.Window.Notifications;
 using Elrelio.Client.Window.Tray;
@@ -49,7 +50,9 @@ namespace Elrelio.Client.Tests
         [Fact]
         public void ARedStateSendsTheRedSignalNotificationWhoseClickShowsThePanel()
         {
-            Assert.True(player.WaitFor(() => player.Scene.Contexts.ActiveContext?.SignalState == SignalState.Red, 30));
+            // The current meeting has a red participant; another test may have left another context in front.
+            var meeting = player.Do(() => player.Scene.Contexts.GetComponentsInChildren<CurrentMeetingContext>(true)[0]);
+            Assert.True(player.WaitFor(() => meeting.SignalState == SignalState.Red, 30));
             player.Do(() =>
             {
                 player.Scene.ActivePanel.CloseMainPanel();
@@ -57,8 +60,8 @@ namespace Elrelio.Client.Tests
             });
             try
             {
-                // The urgent context comes to the front again, with its effect.
-                player.Do(() => player.Scene.Contexts.ActivateContext(player.Scene.Contexts.ActiveContext));
+                // The urgent context comes to the front, with its effect.
+                player.Do(() => player.Scene.Contexts.ActivateContext(meeting));
                 Assert.True(player.WaitFor(() => Notifications().EndsWith(" Red signal — A risk was found. Open NIK for the details. [data=red-signal]\n")), Notifications());
 
                 player.Do(() => Assert.Equal(0, Native.MNT_StandIn_ClickLastNotification()));
