@@ -75,7 +75,8 @@ namespace Elrelio.Client.Tests
 
             Printed.Run(player, "click YesItsMe");
             Assert.True(player.WaitFor(() => player.Screen().Contains("\"You confirmed the video call with Priya Natarajan was you.\"")));
-            Assert.Contains("VerifyConfirmedPanel", player.Screen());
+            // The answer's toast comes with the HTTP reply; the panel with the Sensor's response notification, pushed on the pipe.
+            Assert.True(player.WaitFor(() => player.Screen().Contains("VerifyConfirmedPanel")), player.Screen());
             Assert.Contains("\"Thanks: you confirmed it was you.\"", player.Screen());
             Assert.Matches(@"VerifyRequest -> 200 request [0-9a-f-]+ Verified", SensorConsole.Log());
 
