@@ -73,8 +73,9 @@ namespace Elrelio.Client.Tests
             player.Do(() => StandInInput.Click(confirm));
 
             // The row itself is read: a window mode left by other tests may hide the panel.
-            Assert.True(player.WaitFor(() => Row("guest@outside.example") is { } row && Text(row.ConfidenceObjectHandler, "signalStatusText") == "Trusted by you"));
-            Assert.Equal("Marked as trusted", player.Do(() => Text(SceneTools.Get(Row("guest@outside.example"), "greenButton"), "text")));
+            // The list rebuilds its rows when the Sensor's answer comes, so both are read from one row in one frame.
+            Assert.True(player.WaitFor(() => Row("guest@outside.example") is { } row && Text(row.ConfidenceObjectHandler, "signalStatusText") == "Trusted by you"
+                && Text(SceneTools.Get(row, "greenButton"), "text") == "Marked as trusted"));
             lock (TestApp.Log)
             {
                 Assert.Contains(TestApp.Log, line => line.Contains($"{{\"id\":\"{id}\",\"Status\":\"1\"}}"));
