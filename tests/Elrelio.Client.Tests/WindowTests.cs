@@ -39,7 +39,8 @@ namespace Elrelio.Client.Tests
             {
                 player.Do(() => player.Commands.Run("click AlwaysHide"));
                 Assert.True(player.WaitFor(() => player.Scene.ActivePanel.CurrentActivePanel == ActivePanelController.ActivePanel.None));
-                Assert.Contains("\"VisibilityMode\": 1", File.ReadAllText(Path.Combine(Application.persistentDataPath, "PlayerPrefs.json")));
+                // Read between frames: the player rewrites the file whenever a preference is saved.
+                Assert.Contains("\"VisibilityMode\": 1", player.Do(() => File.ReadAllText(Path.Combine(Application.persistentDataPath, "PlayerPrefs.json"))));
 
                 // The next start's controller reads the saved mode.
                 VisibilityMode restored = player.Do(() =>
