@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Elrelio.Client.Services.Sentry;
@@ -41,6 +42,9 @@ namespace Elrelio.Client.Tests
             }) { IsBackground = true, Name = "player" };
             thread.Start();
             built.Wait();
+            // A second after the start, the first run opens the permissions panel (PermissionsPanelLaunch):
+            // the tests begin once it has, so that none sees the main panel open in its middle.
+            WaitFor(() => { lock (TestApp.Log) return TestApp.Log.Any(l => l.Contains("Initial permission statuses")); }, 60);
         }
 
         /// <summary>Runs f on the main thread between frames and returns its result.</summary>
