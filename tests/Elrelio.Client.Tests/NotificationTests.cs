@@ -32,8 +32,9 @@ namespace Elrelio.Client.Tests
             // The list draws only the rows in view, so the new row shows once the panel has opened.
             Assert.True(player.WaitFor(() => Regex.IsMatch(player.Screen(), $"Title: \"{title}\"\\s+Message: \"The badge readers restart at noon.\"\\s+Time: \"[^\"]+\"\\s+Tag: \\[image #383D4C\\]\\s+Icon: \\[image #FFFFFF\\]\\s+Label: \"System\"")), player.Screen());
 
-            // Expanding it marks it viewed.
-            Printed.Run(player, $"click \"{title}\"");
+            // Expanding it marks it viewed. While the panel opens the list may draw its rows anew, a frame
+            // without the row, so it is clicked once found.
+            Assert.True(player.WaitFor(() => !Printed.Run(player, $"click \"{title}\"").Contains("Nothing visible matches")));
             Assert.True(player.WaitFor(() => player.Screen().Contains($"\"{unread - 1} unread\"")));
             Assert.True(player.WaitFor(() => SensorConsole.Log().Contains($"MarkViewed -> 200 {title}")));
 
