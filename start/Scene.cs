@@ -186,14 +186,19 @@ namespace Elrelio.Start
             var prefabs = Go("Prefabs", root.transform, false).transform;
 
             var dragManager = Add<WindowDragManager>("Window", canvas.transform);
-            Size(dragManager, 420, 900);
+            // The window's content hangs from its top-right corner, the drag targets' pivot corner.
+            RectTransform windowRect = Size(dragManager, 420, 900);
+            windowRect.anchorMin = windowRect.anchorMax = windowRect.pivot = Vector2.one;
             Set(dragManager, "root", RT(canvas));
             var sizing = Add<WindowSizingManager>(dragManager.gameObject);
             Set(sizing, "canvasContainerRoot", RT(dragManager.gameObject));
             Set(sizing, "dragManager", dragManager);
             Set(sizing, "workAreaHeightAmount", 0.9f);
             GameObject target = Go("Panels", dragManager.transform);
-            Size(target.transform, 420, 900);
+            // The drag target fills the window, moved by its dragging offset; its pivot follows the docks.
+            RT(target).anchorMin = Vector2.zero;
+            RT(target).anchorMax = Vector2.one;
+            Size(target.transform, 0, 0);
             var dragTarget = Add<WindowDragTarget>(target);
             var draggingAnimator = Set(Add<DraggingAnimator>(target), "pivotTransform", RT(target));
             Set(draggingAnimator, "freeModifier", Add<FreeModifier>(target));

@@ -27,10 +27,7 @@ namespace Elrelio.Start
             {
                 go.transform.SetParent(parent, false);
             }
-            var rect = (RectTransform)go.transform;
-            rect.anchorMin = Vector2.zero;
-            rect.anchorMax = Vector2.zero;
-            rect.sizeDelta = new Vector2(360, 40);
+            ((RectTransform)go.transform).sizeDelta = new Vector2(360, 40);
             return go;
         }
 

@@ -1,10 +1,13 @@
 // Stand-in for the Unity engine: Canvas, CanvasGroup and CanvasRenderer (state only, nothing is drawn).
+using System.Collections.Generic;
 using UnityEngine.UI;
 
 namespace UnityEngine
 {
     public sealed class Canvas : Behaviour
     {
+        private static readonly List<Canvas> enabledCanvases = new List<Canvas>();
+
         [SerializeField] private float m_ScaleFactor = 1f;
         [SerializeField] private float m_ReferencePixelsPerUnit = 100f;
 
@@ -37,12 +40,37 @@ namespace UnityEngine
             }
         }
 
+        private void OnEnable()
+        {
+            enabledCanvases.Add(this);
+        }
+
+        private void OnDisable()
+        {
+            enabledCanvases.Remove(this);
+        }
+
         /// <summary>
         /// Stand-in hook: the player loop calls this once a frame after LateUpdate, where Unity
-        /// updates its canvases (pending layout and graphic rebuilds).
+        /// updates its canvases: each root canvas (screen space overlay) covers the screen, one
+        /// world unit a screen pixel, then the pending layout and graphic rebuilds.
         /// </summary>
         public static void StandInRenderCanvases()
         {
+            foreach (Canvas canvas in enabledCanvases)
+            {
+                Vector3 scale = Vector3.one * canvas.scaleFactor;
+                Vector2 size = new Vector2(Screen.width, Screen.height) / canvas.scaleFactor;
+                Vector3 centre = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+                // Set only on a change, as Unity drives them, so the transforms aren't marked changed every frame.
+                if (canvas.rootCanvas == canvas && canvas.transform is RectTransform rect
+                    && (rect.localScale != scale || rect.sizeDelta != size || rect.position != centre))
+                {
+                    rect.localScale = scale;
+                    rect.sizeDelta = size;
+                    rect.position = centre;
+                }
+            }
             CanvasUpdateRegistry.PerformUpdate();
         }
     }

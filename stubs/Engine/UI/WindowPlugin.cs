@@ -39,7 +39,12 @@ namespace Kirurobo
 
         public Vector2 windowPosition { get; set; }
 
-        public Vector2 windowSize { get; set; } = new Vector2(400, 600);
+        /// <summary>The player's screen is its window.</summary>
+        public Vector2 windowSize
+        {
+            get => new Vector2(Screen.width, Screen.height);
+            set => Screen.SetResolution((int)value.x, (int)value.y, false);
+        }
 
         public static int GetMonitorCount()
         {
