@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using Elrelio.Client.Data;
 using Elrelio.Client.Services.Clipboard;
+using Elrelio.Client.Services.Contexts;
 using Elrelio.Client.UI.Controllers;
 using Elrelio.Client.Window.Notifications;
 using Elrelio.Client.Window.Tray;
@@ -49,6 +50,8 @@ namespace Elrelio.Client.Tests
         [Fact]
         public void ARedStateSendsTheRedSignalNotificationWhoseClickShowsThePanel()
         {
+            // Another test may leave another context in front (the files tab): the meeting, with its red participant, comes first.
+            player.Do(() => player.Scene.Contexts.ActivateContext(player.Scene.Root.GetComponentsInChildren<CurrentMeetingContext>(true)[0]));
             Assert.True(player.WaitFor(() => player.Scene.Contexts.ActiveContext?.SignalState == SignalState.Red, 30));
             player.Do(() =>
             {

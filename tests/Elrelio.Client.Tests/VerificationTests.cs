@@ -74,8 +74,9 @@ namespace Elrelio.Client.Tests
             Assert.Contains("YesItsMe", player.Screen());
 
             Printed.Run(player, "click YesItsMe");
-            Assert.True(player.WaitFor(() => player.Screen().Contains("\"You confirmed the video call with Priya Natarajan was you.\"")));
-            Assert.Contains("VerifyConfirmedPanel", player.Screen());
+            // The response notification carries the same text, in the list if another test left it open.
+            Assert.True(player.WaitFor(() => player.Screen().Contains("VerifyConfirmedPanel")));
+            Assert.Contains("\"You confirmed the video call with Priya Natarajan was you.\"", player.Screen().Split("VerifyConfirmedPanel")[1]);
             Assert.Contains("\"Thanks: you confirmed it was you.\"", player.Screen());
             Assert.Matches(@"VerifyRequest -> 200 request [0-9a-f-]+ Verified", SensorConsole.Log());
 
