@@ -21,7 +21,8 @@ namespace Elrelio.Client.Tests
             {
                 Assert.True(player.WaitFor(() => player.Screen().Contains("Notifications are off")));
                 Run("click NotificationsOff");
-                Assert.True(player.WaitFor(() => player.Screen().Contains("Location")));
+                // Not "Location": a participant row shows one too.
+                Assert.True(player.WaitFor(() => player.Screen().Contains("LocationPermission")));
 
                 Run("click NotificationsPermission/Enable");
                 Assert.True(player.WaitFor(() => player.Screen().Contains("Answer the system's prompt.")));
