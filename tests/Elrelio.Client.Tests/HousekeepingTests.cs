@@ -5,6 +5,7 @@ using Elrelio.Client.UI.Components;
 using Elrelio.Client.UI.Controllers;
 using Elrelio.Client.Utility;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using UnityEngine.UI;
 using Xunit;
 
@@ -38,16 +39,14 @@ namespace Elrelio.Client.Tests
         public void ProfilePicturesAreDownloadedCachedAndShownAndABrokenOneIsReported()
         {
             const string images = "https://localhost:59776/images/";
-            Assert.True(LogsAndAdminPageTests.OpenMainPanel(player));
-            player.Do(() => player.Commands.Run("click MeetingsTab"));
-            Assert.True(player.WaitFor(() => Row() != null), player.Screen());
-            ParticipantObjectHandler row = Row();
-            UriImage avatar = row.ConfidenceObjectHandler.AvatarImage;
-            // A URL of its own, so no earlier request (made while another test had the Sensor stopped) is reused.
+            // An avatar of its own, which no participant list rebinds, and URLs of its own, so no
+            // earlier request (made while another test had the Sensor stopped) is reused.
             string test = "?test=" + Guid.NewGuid().ToString("N");
             string url = images + "5d1c0a52-7f3e-4b8a-9c21-0a1b2c3d4e03.png" + test;
+            var go = player.Do(() => new GameObject("TestAvatar", typeof(RectTransform), typeof(Image)));
             try
             {
+                UriImage avatar = player.Do(() => go.AddComponent<UriImage>());
                 player.Do(() => avatar.SetUrl(url));
                 Assert.True(player.WaitFor(() => avatar.GetComponent<Image>().sprite?.name == "Sprite " + url));
                 Sprite shown = player.Do(() => avatar.GetComponent<Image>().sprite);
@@ -61,12 +60,9 @@ namespace Elrelio.Client.Tests
             }
             finally
             {
-                player.Do(() => avatar.SetUrl(row.UserData.ProfileImageUrl));
+                player.Do(() => Object.Destroy(go));
             }
         }
-
-        private ParticipantObjectHandler Row() => player.Do(() => player.Scene.Canvas.GetComponentsInChildren<ParticipantObjectHandler>()
-            .FirstOrDefault(r => r.UserData != null && r.GetComponentInParent<MeetingParticipantsController>() != null));
 
         private Texture2DSpritePair Request(Uri uri)
         {

@@ -46,7 +46,7 @@ namespace Elrelio.Client.Tests
                 player.Do(() => player.Commands.Run("click NotEvaluatedHeader"));
             }
             Assert.True(player.WaitFor(() => player.Screen().Contains("Name: \"Noah Brandt\"")));
-            Assert.Contains("Name: \"Dana Whitfield\"", player.Screen());
+            Assert.True(player.WaitFor(() => player.Screen().Contains("Name: \"Dana Whitfield\"")), player.Screen());
             player.Do(() => player.Commands.Run("type SearchBar"));
             if (opened)
             {
