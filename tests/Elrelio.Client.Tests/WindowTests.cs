@@ -31,6 +31,9 @@ namespace Elrelio.Client.Tests
         public void TheHideMenusModeIsKeptAcrossARestart()
         {
             ShowTheSignal();
+            // The pointer comes onto the badge from elsewhere: another test's click may have left it resting there,
+            // so that no new hover would be told.
+            player.Do(() => player.Commands.Run("hover Signal off"));
             player.Do(() => player.Commands.Run("hover Signal"));
             Assert.True(player.WaitFor(() => player.Screen().Contains("\"X\"")));
             player.Do(() => player.Commands.Run("hover Hide"));
