@@ -6,6 +6,7 @@ using Elrelio.Client.UI.Components;
 using Elrelio.Client.UI.Controllers;
 using Elrelio.Start;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Elrelio.Client.Tests
@@ -69,7 +70,8 @@ namespace Elrelio.Client.Tests
                     StandInInput.Click(Row("guest@outside.example").ConfidenceObjectHandler.CollapseElement.gameObject);
                 }
             });
-            Assert.True(player.WaitFor(() => confirm.activeInHierarchy && player.Screen().Contains("\"Mark as trusted\"")));
+            // Clicked once it takes clicks: the panel may still be fading in, its group not yet interactable.
+            Assert.True(player.WaitFor(() => confirm.activeInHierarchy && confirm.GetComponent<Button>().IsInteractable() && player.Screen().Contains("\"Mark as trusted\"")));
             player.Do(() => StandInInput.Click(confirm));
 
             // The row itself is read: a window mode left by other tests may hide the panel.

@@ -120,7 +120,9 @@ namespace Elrelio.Client.Tests
                     StandInInput.Click(Row("Dana Whitfield").ConfidenceObjectHandler.CollapseElement.gameObject);
                 }
             });
-            Assert.True(player.WaitFor(() => ((GameObject)SceneTools.Get(Row("Dana Whitfield"), "verifyObject")).activeInHierarchy));
+            // Clicked once it takes clicks: the panel may still be fading in, its group not yet interactable.
+            Assert.True(player.WaitFor(() => ((GameObject)SceneTools.Get(Row("Dana Whitfield"), "verifyObject")) is { activeInHierarchy: true } verify
+                && verify.GetComponent<UnityEngine.UI.Button>().IsInteractable()));
             player.Do(() => StandInInput.Click((GameObject)SceneTools.Get(Row("Dana Whitfield"), "verifyObject")));
             Assert.True(player.WaitFor(() => player.Screen().Contains("\"Ask Dana Whitfield to verify\"")));
         }
