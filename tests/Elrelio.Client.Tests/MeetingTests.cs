@@ -59,20 +59,33 @@ namespace Elrelio.Client.Tests
         public void ReportingAParticipantSendsTheFlagAndShowsTheReturnedStatus()
         {
             OpenCurrentMeeting();
-            Assert.True(player.WaitFor(() => Row("guest@outside.example") != null));
-            string id = player.Do(() => Row("guest@outside.example").UserData.UserConfidenceId);
-            // Other rows may be open too, so this row's own button is clicked.
-            var confirm = player.Do(() => ((ReportButton)SceneTools.Get(Row("guest@outside.example"), "greenButton")).gameObject);
-            player.Do(() =>
+            // The list may hand a row's object to another participant between frames, so the row is found, opened
+            // and its own button clicked within one frame; clicked once it takes clicks (the panel may still be
+            // fading in, its group not yet interactable). Other rows may be open too.
+            string id = null;
+            Assert.True(player.WaitFor(() =>
             {
+                if (Row("guest@outside.example") is not { } row)
+                {
+                    return false;
+                }
+                var confirm = ((ReportButton)SceneTools.Get(row, "greenButton")).gameObject;
                 if (!confirm.activeInHierarchy)
                 {
-                    StandInInput.Click(Row("guest@outside.example").ConfidenceObjectHandler.CollapseElement.gameObject);
+                    if (!row.ConfidenceObjectHandler.CollapseElement.IsExpanded)
+                    {
+                        StandInInput.Click(row.ConfidenceObjectHandler.CollapseElement.gameObject);
+                    }
+                    return false;
                 }
-            });
-            // Clicked once it takes clicks: the panel may still be fading in, its group not yet interactable.
-            Assert.True(player.WaitFor(() => confirm.activeInHierarchy && confirm.GetComponent<Button>().IsInteractable() && player.Screen().Contains("\"Mark as trusted\"")));
-            player.Do(() => StandInInput.Click(confirm));
+                if (!confirm.GetComponent<Button>().IsInteractable() || !player.Screen().Contains("\"Mark as trusted\""))
+                {
+                    return false;
+                }
+                id = row.UserData.UserConfidenceId;
+                StandInInput.Click(confirm);
+                return true;
+            }));
 
             // The row itself is read: a window mode left by other tests may hide the panel.
             // The list rebuilds its rows when the Sensor's answer comes, so both are read from one row in one frame.
