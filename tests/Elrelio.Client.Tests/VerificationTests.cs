@@ -112,18 +112,31 @@ namespace Elrelio.Client.Tests
 
         private void OpenRequestForm()
         {
-            player.Do(() =>
+            // The list may hand a row's object to another participant between frames, so the row is found, opened
+            // and its own button clicked within one frame; clicked once it takes clicks (the panel may still be
+            // fading in, its group not yet interactable).
+            Assert.True(player.WaitFor(() =>
             {
-                var verify = (GameObject)SceneTools.Get(Row("Dana Whitfield"), "verifyObject");
+                if (Row("Dana Whitfield") is not { } row)
+                {
+                    return false;
+                }
+                var verify = (GameObject)SceneTools.Get(row, "verifyObject");
                 if (!verify.activeInHierarchy)
                 {
-                    StandInInput.Click(Row("Dana Whitfield").ConfidenceObjectHandler.CollapseElement.gameObject);
+                    if (!row.ConfidenceObjectHandler.CollapseElement.IsExpanded)
+                    {
+                        StandInInput.Click(row.ConfidenceObjectHandler.CollapseElement.gameObject);
+                    }
+                    return false;
                 }
-            });
-            // Clicked once it takes clicks: the panel may still be fading in, its group not yet interactable.
-            Assert.True(player.WaitFor(() => ((GameObject)SceneTools.Get(Row("Dana Whitfield"), "verifyObject")) is { activeInHierarchy: true } verify
-                && verify.GetComponent<UnityEngine.UI.Button>().IsInteractable()));
-            player.Do(() => StandInInput.Click((GameObject)SceneTools.Get(Row("Dana Whitfield"), "verifyObject")));
+                if (!verify.GetComponent<UnityEngine.UI.Button>().IsInteractable())
+                {
+                    return false;
+                }
+                StandInInput.Click(verify);
+                return true;
+            }));
             Assert.True(player.WaitFor(() => player.Screen().Contains("\"Ask Dana Whitfield to verify\"")));
         }
 
