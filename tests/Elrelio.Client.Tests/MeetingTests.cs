@@ -30,13 +30,13 @@ namespace Elrelio.Client.Tests
         public void EvaluatesTheCurrentMeetingsParticipants()
         {
             OpenCurrentMeeting();
-            Assert.True(player.WaitFor(() => player.Screen().Contains("Not evaluated (1)")));
-            string screen = player.Screen();
+            // The list draws only the rows in view, anew while the panel opens: one screen that shows the rows is read.
+            string screen = null;
+            Assert.True(player.WaitFor(() => (screen = player.Screen()).Contains("Not evaluated (1)")
+                && screen.Contains("Text: \"Leeds, West Yorkshire, United Kingdom\"") && screen.Contains("Status: \"Impersonation suspected\"")), screen);
             Assert.Contains("Title: \"Weekly product sync\"", screen);
             Assert.Contains("Present: \"Now\"", screen);
             Assert.Contains("Placeholder: \"Search 5 participants\"", screen);
-            Assert.Contains("Text: \"Leeds, West Yorkshire, United Kingdom\"", screen);
-            Assert.Contains("Status: \"Impersonation suspected\"", screen);
             Assert.Equal(SignalState.Red, player.Do(() => MeetingContext().SignalState));
 
             player.Do(() => player.Commands.Run("type SearchBar elrelio"));
