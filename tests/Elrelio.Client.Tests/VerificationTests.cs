@@ -64,8 +64,10 @@ namespace Elrelio.Client.Tests
             Assert.True(player.WaitFor(() => player.Scene.Verify.OpenRequests.Count == 0));
             int before = Alerts();
             SensorConsole.Send("verify priya.natarajan@elrelio.local");
-            Assert.True(player.WaitFor(() => player.Screen().Contains("\"Priya Natarajan asks you to confirm the video call was with you\"")));
-            Assert.Contains("Is this you?", player.Screen());
+            // The request's notification carries the same text, in the list if another test left it open: the respond panel is read.
+            Assert.True(player.WaitFor(() => player.Screen().Split("VerifyRespondPanel") is { Length: > 1 } shown
+                && shown[1].Contains("\"Priya Natarajan asks you to confirm the video call was with you\"")));
+            Assert.Contains("Is this you?", player.Screen().Split("VerifyRespondPanel")[1]);
 
             // The window is held open while the request waits; the OS alert repeats (VerifyAlertPeriod 5 s).
             player.Do(() => player.Scene.ActivePanel.CloseMainPanel());
