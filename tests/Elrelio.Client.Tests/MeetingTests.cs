@@ -95,7 +95,21 @@ namespace Elrelio.Client.Tests
             {
                 Assert.Contains(TestApp.Log, line => line.Contains($"{{\"id\":\"{id}\",\"Status\":\"1\"}}"));
             }
+            CloseOpenRows();
         }
+
+        /// <summary>
+        /// Closes the participant rows left open: the list draws only the rows in view, and open rows
+        /// above push the last ones out of it.
+        /// </summary>
+        private void CloseOpenRows() => player.Do(() =>
+        {
+            foreach (var row in player.Scene.Canvas.GetComponentsInChildren<ParticipantObjectHandler>()
+                .Where(r => r.GetComponentInParent<MeetingParticipantsController>() != null && r.ConfidenceObjectHandler.CollapseElement.IsExpanded))
+            {
+                StandInInput.Click(row.ConfidenceObjectHandler.CollapseElement.gameObject);
+            }
+        });
 
         private void OpenCurrentMeeting()
         {
@@ -106,6 +120,7 @@ namespace Elrelio.Client.Tests
                 player.Commands.Run(player.Screen().Contains("MeetingsTab") ? "click MeetingsTab" : "click Signal");
                 return player.Screen().Contains("SelectedMeeting");
             }));
+            CloseOpenRows();
         }
 
         /// <summary>The participant's row in the meeting panel.</summary>
