@@ -283,7 +283,7 @@ namespace Elrelio.Start
             Set(h.ActivePanel, "notificationAlwaysHiddenWin", hiddenMac);
             Set(h.ActivePanel, "notificationDuringActivityMac", activityMac);
             Set(h.ActivePanel, "notificationDuringActivityWin", activityMac);
-            Wire(signalButton.onClick, h.ActivePanel, nameof(ActivePanelController.ShowMainPanel));
+            Wire(Add<EnhancedClickHandler>(signalButtonGo), "onClick", h.ActivePanel, nameof(ActivePanelController.ShowMainPanel));
 
             var hideMenu = BuildHideMenu(smallGo.transform, signalButtonGo, h.ActivePanel, dragManager, smallSignal);
 

@@ -72,6 +72,8 @@ namespace Elrelio.Client.Tests
             {
                 player.Do(() => player.Commands.Run("drag Signal -3000 0"));
                 Assert.True(player.WaitFor(() => dragManager.DockState.x && !dragManager.DockState.y && player.Scene.Window.windowPosition.x == 0));
+                // The drag ends on the badge, which is not a click on it.
+                Assert.Equal(ActivePanelController.ActivePanel.Signal, player.Do(() => player.Scene.ActivePanel.CurrentActivePanel));
                 Assert.Equal(1, player.Do(() => PlayerPrefs.GetInt("WindowDragRect.A")));
                 Assert.Equal(0f, player.Do(() => PlayerPrefs.GetFloat("WindowDragRect.X")));
             }
