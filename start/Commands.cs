@@ -131,7 +131,7 @@ namespace Elrelio.Start
                     default: Say($"Unknown command '{words[0]}'. Type 'help' for the commands."); break;
                 }
             }
-            catch (CommandException e)
+            catch (Exception e) when (e is CommandException or FormatException or IOException)
             {
                 Say(e.Message);
             }
