@@ -8,7 +8,7 @@ pipe_name="${ELRELIO_PIPE_NAME:-elrelio}"
 
 "$root/stubs/stop-services.sh" > /dev/null
 mkdir -p "$state"
-if [ ! -x "$root/node_modules/.bin/azurite-blob" ]; then
+if [ ! -x "$root/node_modules/.bin/azurite-blob" ] || [ ! -d "$root/node_modules/@ffmpeg-installer/ffmpeg" ]; then
     (cd "$root" && npm install --no-audit --no-fund --loglevel=error)
 fi
 dotnet build "$root/stubs/Sensor/Sensor.csproj" -c Release -v q --nologo > "$state/build.log" || { cat "$state/build.log"; exit 1; }

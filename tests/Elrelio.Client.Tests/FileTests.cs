@@ -1,8 +1,13 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
 using Elrelio.Client.Data;
 using Elrelio.Client.Services.Contexts;
 using Elrelio.Client.Services.Sensor;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Elrelio.Client.Tests
@@ -26,6 +31,27 @@ namespace Elrelio.Client.Tests
             Assert.Equal(SignalState.Red, player.Do(() => player.Scene.Root.GetComponentsInChildren<FilesContext>(true)[0].SignalState));
             // The user's earlier file, from GetResultsByUser.
             Assert.Contains("\"board-call.mp4\"", player.Screen());
+        }
+
+        [Fact]
+        public void DroppedVideoShowsAFrameOfItAsItsPicture()
+        {
+            string file = Path.Combine(TestApp.Root, "files", Guid.NewGuid().ToString("N"), "clip.mp4");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            string ffmpeg = Path.Combine(TestApp.RepositoryRoot, "node_modules", "@ffmpeg-installer",
+                "linux-" + (RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "arm64" : "x64"), "ffmpeg");
+            using (Process process = Process.Start(ffmpeg, new[] { "-v", "error", "-f", "lavfi", "-i", "testsrc=duration=1:size=64x48:rate=5", "-pix_fmt", "yuv420p", file }))
+            {
+                process.WaitForExit();
+            }
+            OpenFilesTab();
+
+            player.Do(() => player.Commands.Run($"drop \"{file}\""));
+
+            string sprite = "Sprite " + new Uri(file);
+            Assert.True(player.WaitFor(() => player.Screen().Contains($"[image {sprite}]")));
+            Texture2D frame = player.Do(() => player.Scene.Canvas.GetComponentsInChildren<Image>(true).First(i => i.sprite != null && i.sprite.name == sprite).sprite.texture);
+            Assert.Equal((64, 48), (frame.width, frame.height));
         }
 
         [Fact]

@@ -187,11 +187,3 @@ namespace AOT
         }
     }
 }
-
-namespace UnityEngine.Video
-{
-    // Only imported by the client; nothing in it is used.
-    public sealed class VideoPlayer : Behaviour
-    {
-    }
-}

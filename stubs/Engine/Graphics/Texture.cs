@@ -120,6 +120,17 @@ namespace UnityEngine
             bytes.Slice(0, m_Data.Length).CopyTo(m_Data);
         }
 
+        // Copies a block of RenderTexture.active's pixels to (destX, destY) in this texture.
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            CheckReadable();
+            RenderTexture active = RenderTexture.active ?? throw new InvalidOperationException("ReadPixels: no active RenderTexture");
+            for (int row = 0; row < (int)source.height; row++)
+            {
+                Buffer.BlockCopy(active.pixels, (((int)source.y + row) * active.width + (int)source.x) * 4, m_Data, ((destY + row) * width + destX) * 4, (int)source.width * 4);
+            }
+        }
+
         internal void MarkNonReadable()
         {
             m_Readable = false;
@@ -168,7 +179,7 @@ namespace UnityEngine
         public int mipCount { get; set; }
     }
 
-    // Nothing is drawn into it: its pixels stay transparent black.
+    // Nothing is drawn into it but a video frame (Video/VideoPlayer.cs); its pixels are otherwise transparent black.
     public class RenderTexture : Texture
     {
         public RenderTexture(RenderTextureDescriptor desc)
@@ -180,6 +191,8 @@ namespace UnityEngine
             height = desc.height;
             pixels = new byte[desc.width * desc.height * 4];
         }
+
+        public static RenderTexture active { get; set; }
 
         public RenderTextureDescriptor descriptor { get; }
 
