@@ -17,14 +17,14 @@ namespace Elrelio.Client.Tests
             Assert.True(player.WaitFor(() =>
             {
                 player.Commands.Run("click Signal");
-                return player.Screen().Contains("E-mailTab");
+                return player.MainPanelOpen() && player.Screen().Contains("E-mailTab");
             }));
             SensorConsole.Send("email pat.lee@mail.example 3");
 
             Assert.True(player.WaitFor(() => player.Screen().Contains("Loading: \"Checking the sender...\"")));
             Assert.Equal(EmailDataController.UpdateSource.EmailSelection, player.Do(() => player.Scene.Email.LastUpdateSource));
-            Assert.True(player.WaitFor(() => player.Screen().Contains("Status: \"Not in directory\"")));
-            Assert.Contains("Name: \"pat.lee@mail.example\"", player.Screen());
+            // One screen shows the sender's row and its status (a files row fading out may show the same status).
+            Assert.True(player.WaitFor(() => player.Screen() is string screen && screen.Contains("Name: \"pat.lee@mail.example\"") && screen.Contains("Status: \"Not in directory\"")));
             Assert.Equal(SignalState.Amber, player.Do(() => EmailContext().SignalState));
             Assert.Same(EmailContext(), player.Do(() => player.Scene.Contexts.ActiveContext));
 

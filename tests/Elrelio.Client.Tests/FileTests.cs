@@ -88,7 +88,7 @@ namespace Elrelio.Client.Tests
             Assert.True(player.WaitFor(() =>
             {
                 player.Commands.Run("click Signal");
-                return player.Screen().Contains("FilesTab");
+                return player.MainPanelOpen() && player.Screen().Contains("FilesTab");
             }));
             player.Do(() => player.Commands.Run("click FilesTab"));
             Assert.True(player.WaitFor(() => player.Screen().Contains("FilesMainScreen")));

@@ -118,7 +118,7 @@ namespace Elrelio.Client.Tests
             Assert.True(player.WaitFor(() =>
             {
                 player.Commands.Run(player.Screen().Contains("MeetingsTab") ? "click MeetingsTab" : "click Signal");
-                return player.Screen().Contains("SelectedMeeting");
+                return player.MainPanelOpen() && player.Screen().Contains("SelectedMeeting");
             }));
             CloseOpenRows();
         }

@@ -77,5 +77,8 @@ namespace Elrelio.Client.Tests
 
         /// <summary>What `screen` prints: the visible UI.</summary>
         public string Screen() => Do(() => Commands.Screen(Scene.Canvas));
+
+        /// <summary>True once the main panel is open, not while one that was closed still fades out.</summary>
+        public bool MainPanelOpen() => Do(() => Scene.ActivePanel.CurrentActivePanel == Elrelio.Client.UI.Controllers.ActivePanelController.ActivePanel.Main);
     }
 }
