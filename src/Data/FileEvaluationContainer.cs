@@ -108,7 +108,8 @@ namespace Elrelio.Client.Data
         // A local file wins even when the server has a URL. The path is not checked for existence.
         if (HasLocalFile)
         {
-          return new Uri("file://" + Path.GetFullPath(LocalMetadata.FilePath));
+          // Each segment is escaped, so '#', '?' and '%' stay part of the file's name.
+          return new Uri("file://" + string.Join("/", Array.ConvertAll(Path.GetFullPath(LocalMetadata.FilePath).Split('/'), Uri.EscapeDataString)));
         }
         else
         {

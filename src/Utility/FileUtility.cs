@@ -188,7 +188,7 @@ namespace Elrelio.Client.Utility
         /// </summary>
         private static string GetTrimmedExtension(string extension)
         {
-            return extension?.ToLower().TrimStart('.');
+            return extension?.ToLowerInvariant().TrimStart('.');
         }
     }
 }

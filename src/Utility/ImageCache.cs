@@ -162,7 +162,8 @@ namespace Elrelio.Client.Utility
             // Runs before the cache lookup, so the rewritten uri is the cache key.
             uri = PreprocessUri(uri);
 
-            var limitConcurrent = options.LimitMaxConcurrentRequests;
+            // Without a cache component (before Awake or after OnDestroy) there is no semaphore to limit with.
+            var limitConcurrent = options.LimitMaxConcurrentRequests && concurrentRequestsSemaphore != null;
             if (limitConcurrent)
             {
                 // The slot is held for the whole call, including while awaiting a cached request.

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using Elrelio.Client.Data;
 using Elrelio.Client.Services.Location;
@@ -19,6 +20,8 @@ namespace Elrelio.Client.Tests
             var location = player.Do(() => player.Scene.Root.GetComponentsInChildren<LocationServiceManager>(true)[0]);
             player.Do(() =>
             {
+                // Where the decimal separator is a comma, the report still carries points.
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
                 Native.MNT_StandIn_AnswerPermission("location", 1);
                 Native.MNT_StandIn_DeliverLocation(48.8566, 2.3522);
                 StandInPlayer.SendApplicationFocus(true);
@@ -36,6 +39,7 @@ namespace Elrelio.Client.Tests
             {
                 player.Do(() =>
                 {
+                    CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
                     Native.MNT_StandIn_AnswerPermission("location", -1);
                     StandInPlayer.SendApplicationFocus(true);
                 });

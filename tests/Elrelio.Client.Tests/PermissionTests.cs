@@ -1,4 +1,9 @@
+using System.Collections;
+using System.Threading;
+using System.Threading.Tasks;
 using Elrelio.Client.Data;
+using Elrelio.Client.Services;
+using Elrelio.Client.Services.Controllers;
 using Elrelio.Start;
 using UnityEngine;
 using Xunit;
@@ -41,6 +46,32 @@ namespace Elrelio.Client.Tests
                 Run("click Done");
                 player.Do(() => player.Scene.ActivePanel.CloseMainPanel());
             }
+        }
+
+        [Fact]
+        public void AQueryAnsweredDuringARequestLeavesTheRequestWaiting()
+        {
+            // A query that started before the request and is answered while it runs.
+            var os = new AnsweredByTheTest();
+            var tracker = new PermissionTracker("test") { Controller = os };
+            tracker.OnPermissionsChange += (_, _) => { };
+            IEnumerator query = tracker.QueryPermissionCrt();
+            query.MoveNext();
+            IEnumerator request = tracker.RequestPermissionCrt();
+            request.MoveNext();
+            os.Query.SetResult(GrantStatus.Denied);
+            query.MoveNext();
+            Assert.Equal((GrantStatus.NotRequested, true), (tracker.GrantStatus, tracker.IsRequesting));
+            os.Request.SetResult(GrantStatus.Allowed);
+            request.MoveNext();
+            Assert.Equal((GrantStatus.Allowed, false), (tracker.GrantStatus, tracker.IsRequesting));
+        }
+
+        private class AnsweredByTheTest : IPermissionController
+        {
+            public TaskCompletionSource<GrantStatus> Query, Request;
+            public Task<GrantStatus> RequestAuthorization(CancellationToken cancellationToken = default) => (Request = new()).Task;
+            public Task<GrantStatus> QueryAuthorization(CancellationToken cancellationToken = default) => (Query = new()).Task;
         }
 
         /// <summary>Both permissions back to not asked, as the OS's privacy reset does, and queried again.</summary>

@@ -88,6 +88,30 @@ namespace Elrelio.Client.Tests
         }
 
         [Fact]
+        public void AnswerTheSensorDidNotGetLeavesTheRequestOpen()
+        {
+            Open();
+            Assert.True(player.WaitFor(() => player.Scene.Verify.OpenRequests.Count == 0));
+            SensorConsole.Send("verify priya.natarajan@elrelio.local 0.5");
+            Assert.True(player.WaitFor(() => player.Scene.Verify.OpenRequests.Count == 1 && player.Screen().Contains("YesItsMe")));
+            ConnectionTests.Services("stop-services.sh");
+            try
+            {
+                Printed.Run(player, "click YesItsMe");
+                Assert.True(player.WaitFor(() => player.Screen().Contains("\"Your answer couldn't be sent: Internal error\"")));
+                Assert.Equal(VerificationStatus.Pending, player.Do(() => player.Scene.Verify.OpenRequests.Single().VerifyData.VerificationStatus));
+                Assert.Contains("Is this you?", player.Screen());
+            }
+            finally
+            {
+                ConnectionTests.Services("start-services.sh");
+            }
+            // The restarted Sensor no longer knows it, so it stays open until it expires.
+            Assert.True(player.WaitFor(() => SensorServiceProvider.IsConnected, 30));
+            Assert.True(player.WaitFor(() => !ForcedWindowStateManager.Instance.IsLocked, 45));
+        }
+
+        [Fact]
         public void RequestPastItsExpiryShowsAsExpiredAndIsFetchedAgain()
         {
             Open();

@@ -20,9 +20,9 @@ namespace Elrelio.Client.Data.Shared
 
         public IpAddress(string ipAddressV4, double latitude, double longitude) : this(ipAddressV4)
         {
-            // Uses current-culture ToString, so the decimal separator may be a comma.
-            Latitude = latitude.ToString();
-            Longitude = longitude.ToString();
+            // Invariant, so the decimal separator is always a point.
+            Latitude = latitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            Longitude = longitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
             IpSource = 3;
         }
     }

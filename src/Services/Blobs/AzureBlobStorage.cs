@@ -95,7 +95,7 @@ namespace Elrelio.Client.Services.Blobs
             req.Abort();
             throw new OperationCanceledException(cancellationToken);
           }
-          progress?.Report(op.progress);
+          progress?.Report(req.uploadProgress);
           await Task.Yield();
         }
       }, parentSpan);

@@ -154,7 +154,10 @@ namespace Elrelio.Client.Services.Capture
       // Skips the extra frame when preflight finished synchronously, e.g. when permission is
       // already cached.
       if (!preflightTask.IsCompleted) yield return new WaitUntil(() => preflightTask.IsCompleted);
-      var preflightResult = preflightTask.Result.CaptureStatus;
+      // A cancelled preflight ends as CompanionCanceled and a faulted one as FailureInternal.
+      CaptureResult preflight = preflightTask.IsCompletedSuccessfully ? preflightTask.Result : new CaptureResult(
+        preflightTask.IsCanceled ? CaptureResult.Status.CompanionCanceled : CaptureResult.Status.FailureInternal);
+      var preflightResult = preflight.CaptureStatus;
       switch (preflightResult)
       {
         case CaptureResult.Status.Success:
@@ -168,7 +171,7 @@ namespace Elrelio.Client.Services.Capture
           yield return new WaitUntil(() => hasAcceptedNotice || ctsCapture == null || ctsCapture.IsCancellationRequested);
           break;
         default:
-          HandleResult(preflightTask.Result);
+          HandleResult(preflight);
           CancelAndDispose(ref ctsCapture);
           yield break;
       }

@@ -158,6 +158,8 @@ namespace Elrelio.Client.Services.Capture
           }
         });
 
+        // Waits for the redirected output's end too, so stdout and stderr are complete.
+        process.WaitForExit();
         var exitCode = process.ExitCode;
         logger.LogDebug($"screencapture exited with code {exitCode}\n{stdout}");
 

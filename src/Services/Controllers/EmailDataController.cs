@@ -149,8 +149,9 @@ namespace Elrelio.Client.Services.Controllers
 
 			yield return new WaitUntil(() => req.IsCompleted);
 
-			// A failed or null update leaves the list alone and fires no event.
-			if(!req.IsCompletedSuccessfully || req.Result == null)
+			// A failed or null update, or no list to update (an email pending or the pipe failed),
+			// leaves the list alone and fires no event.
+			if(!req.IsCompletedSuccessfully || req.Result == null || confidences == null)
 				yield break;
 
 			var data = req.Result;

@@ -165,7 +165,7 @@ namespace Elrelio.Client.Services.Controllers
             Update();
         }
 
-        // On a random thread
+        // MAIN THREAD (NamedPipeService dispatches pipe messages from its Update)
         public void OnPipeMessage(PipeMessage msg)
         {
             // This is only meant for files, so filter the message
@@ -181,13 +181,16 @@ namespace Elrelio.Client.Services.Controllers
             FileUploadMetadata.UploadStatus status = await UploadFileAsync(data);
             
             // If starting the evaluation fails, a synthetic TimeoutFailure result is stored so the
-            // file settles in the same failed state as a server timeout. On upload failure no
-            // result will ever arrive, so the transaction is closed here.
+            // file settles in the same failed state as a server timeout. On upload or evaluation
+            // start failure no result will ever arrive, so the transaction is closed here.
             if (status == FileUploadMetadata.UploadStatus.Success)
             {
                 // Evaluation failure
                 if (!await StartEvaluateAsync(data))
+                {
                     data.UpdateEvaluationResult(new FileEvaluationResult { FileEvaluation = new FileEvaluation { Status = FileEvaluationStatus.TimeoutFailure } });
+                    data.SentrySpan.Finish(SpanStatus.InternalError);
+                }
             }
             else
             {

@@ -273,8 +273,9 @@ namespace Elrelio.Client.Services.Controllers
                 onMeetingsChange.Invoke(meetingsCache);
             }
             // Critical fallback for exceptions (i.e from UserInfo null during sorting)
-            catch
+            catch (Exception e)
             {
+                logger.LogException(e);
                 // Ends the attempt as failed so the backoff does not stay stuck in progress after
                 // an exception.
                 meetingsRefreshBackoff.EndAttempt(false);

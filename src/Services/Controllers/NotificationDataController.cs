@@ -167,6 +167,9 @@ namespace Elrelio.Client.Services.Controllers
         private void OnDisable()
         {
             SystemNotificationsManager.Instance.OnNotificationClick -= OnSystemNotificationClick;
+            // Disabling the component alone doesn't stop its coroutines; stopped here, no poll or
+            // fetch refills the cleared list. Enabling again polls at once (see below).
+            StopAllCoroutines();
             HasLoadedNotifications = false;
             notifications.Clear();
             newNotifications.Clear();

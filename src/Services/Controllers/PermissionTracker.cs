@@ -38,7 +38,7 @@ public class PermissionTracker
             if (task.IsCompletedSuccessfully)
             {
                 //Make sure we didn't mess up our grant status while the query was in flight
-                if (!IsRequesting || task.Result != GrantStatus)
+                if (!IsRequesting && task.Result != GrantStatus)
                 {
                     SetStatus(task.Result, false);
                 }
@@ -46,7 +46,10 @@ public class PermissionTracker
             else
             {
                 logger.LogException(task.Exception);
-                SetStatus(GrantStatus.Error, false);
+                if (!IsRequesting)
+                {
+                    SetStatus(GrantStatus.Error, false);
+                }
             }
         }
     }

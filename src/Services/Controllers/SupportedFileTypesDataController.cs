@@ -22,7 +22,7 @@ public class SupportedFileTypesDataController : ServerResourceDataController<str
         {
             for (int i = 0; i < response.Length; i++)
             {
-                response[i] = response[i].ToLower().TrimStart('.');
+                response[i] = response[i].ToLowerInvariant().TrimStart('.');
             }
         }
 

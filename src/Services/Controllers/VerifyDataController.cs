@@ -192,9 +192,10 @@ public class VerifyDataController : MonoBehaviour
             data = result.VerificationRequestNotification;
             notificationDataController.UpdateNotification(data);
         }
-        if (data.VerifyData.VerificationStatus == VerificationStatus.Pending)
+        if (!result.HasIssue && data.VerifyData.VerificationStatus == VerificationStatus.Pending)
         {
-            //If no update came in, automatically update the status ourselves
+            //If no update came in, automatically update the status ourselves. An answer the server
+            //didn't take (every attempt failed, or it reported an issue) leaves the request open.
             data.VerifyData.VerificationStatus =
                 isThisYou ? VerificationStatus.Verified : VerificationStatus.Denied;
             data.Viewed = true;

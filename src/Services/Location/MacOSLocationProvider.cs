@@ -169,7 +169,7 @@ namespace Elrelio.Client.Services.Location
             }
         }
 
-        private static async Task ProcessGrantStatus(GrantStatus status)
+        private static async Task ProcessGrantStatus(GrantStatus status, bool endsRequest = true)
         {
             try
             {
@@ -196,8 +196,11 @@ namespace Elrelio.Client.Services.Location
             finally
             {
                 // Cleared in finally so the polling in RequestAuthorization ends even when an
-                // exception occurs.
-                requestingAuthStatus = false;
+                // exception occurs; a query's re-check leaves a request waiting for its answer.
+                if (endsRequest)
+                {
+                    requestingAuthStatus = false;
+                }
             }
         }
         
@@ -234,7 +237,7 @@ namespace Elrelio.Client.Services.Location
         /// </summary>
         public async Task<GrantStatus> QueryAuthorization(CancellationToken cancellationToken = default)
         {
-            await ProcessGrantStatus(authorizationStatus);   //< We don't get a delegate when a permission status is implicitly changed
+            await ProcessGrantStatus(authorizationStatus, false);   //< We don't get a delegate when a permission status is implicitly changed
             return authorizationStatus;
         }
 

@@ -160,6 +160,7 @@ namespace Elrelio.Client.Services.Pipes
             // disposed.
             sendQueue = new BlockingCollection<string>();
             Thread sendThread = null;
+            StreamWriter writer = null;
             int receivedCount = 0;
 
             try
@@ -167,7 +168,8 @@ namespace Elrelio.Client.Services.Pipes
                 // leaveOpen is used because the socket is closed by CloseClientConnection, not by
                 // disposing these wrappers.
                 using var reader = new StreamReader(connection, pipeEncoding, false, bufferSize: 4096, leaveOpen: true);
-                using var writer = new StreamWriter(connection, pipeEncoding, bufferSize: 4096, leaveOpen: true);
+                // The writer is disposed only after the send thread is joined, so the two never use it at once.
+                writer = new StreamWriter(connection, pipeEncoding, bufferSize: 4096, leaveOpen: true);
 
                 sendThread = new Thread(() => SendThread(writer));
                 sendThread.Start();
@@ -204,6 +206,7 @@ namespace Elrelio.Client.Services.Pipes
                 // Joining before Dispose keeps the send thread from enumerating a disposed
                 // collection.
                 sendThread?.Join();
+                writer?.Dispose();
                 sendQueue.Dispose();
 
                 logger.LogDebug($"Pipe connection closed after receiving {receivedCount} message(s)");

@@ -189,7 +189,16 @@ namespace Elrelio.Client.Services.Sensor
                 return new FetchResult<List<EventData>>(null, req);
             }
 
-            var list = JsonConvert.DeserializeObject<List<EventData>>(req.downloadHandler.text);
+            List<EventData> list;
+            try
+            {
+                list = JsonConvert.DeserializeObject<List<EventData>>(req.downloadHandler.text);
+            }
+            catch (Exception e)
+            {
+                logger.LogError($"Meetings parse fail {e.Message}");
+                return new FetchResult<List<EventData>>(null, req);
+            }
             if (list == null)
             {
                 logger.LogError("Meetings FAIL | empty response");
@@ -566,6 +575,7 @@ namespace Elrelio.Client.Services.Sensor
             Req("Version", VersionInfoUrl, payload);
 
             using var req = UnityWebRequest.Get(VersionInfoUrl);
+            req.certificateHandler = new BypassCertHandler();
 
             return await Fetch<Dictionary<string, string>>("Version", req);
         }
@@ -576,6 +586,7 @@ namespace Elrelio.Client.Services.Sensor
             Req("UserInfo", UserInfoUrl, payload);
 
             using var req = UnityWebRequest.Get(UserInfoUrl);
+            req.certificateHandler = new BypassCertHandler();
             return await Fetch<UserInfo>("UserInfo", req);
         }
 
