@@ -39,7 +39,8 @@ namespace Elrelio.Client.Window
             float height = dragManager.CurrentMonitor.WorkArea.height * workAreaHeightAmount;
 
             Vector2 newSize = new(width, height);
-            Vector2 currentSize = WindowControllerProvider.Controller.WindowRect.size;
+            // Without a controller yet there is no window to resize.
+            Vector2 currentSize = WindowControllerProvider.Controller?.WindowRect.size ?? newSize;
             // Resizes only when either dimension differs by more than 1, so small rounding
             // differences do not cause a resize every frame.
             if (Unity.Mathematics.math.any(Unity.Mathematics.math.abs(currentSize - newSize) > 1))

@@ -6,7 +6,10 @@ using System.Runtime.InteropServices;
 using Elrelio.Client.Data;
 using Elrelio.Client.Services.Contexts;
 using Elrelio.Client.Services.Sensor;
+using Elrelio.Client.UI.Components;
+using Elrelio.Start;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -21,16 +24,34 @@ namespace Elrelio.Client.Tests
         public void DroppedFileIsUploadedEvaluatedAndShowsItsVerdict()
         {
             // The Sensor's verdict is the person whose address the uploaded blob contains.
-            string file = NewFile("dropped.png", "marcus.keller@partner.example");
+            string file = NewFile("dropped #2 %41.png", "marcus.keller@partner.example");
             OpenFilesTab();
 
             player.Do(() => player.Commands.Run($"drop \"{file}\""));
 
-            Assert.True(player.WaitFor(() => Row("dropped.png", "Analyzing")));
-            Assert.True(player.WaitFor(() => Row("dropped.png", "Impersonation suspected")));
+            Assert.True(player.WaitFor(() => Row("dropped #2 %41.png", "Analyzing")));
+            Assert.True(player.WaitFor(() => Row("dropped #2 %41.png", "Impersonation suspected")));
             Assert.Equal(SignalState.Red, player.Do(() => player.Scene.Root.GetComponentsInChildren<FilesContext>(true)[0].SignalState));
             // The user's earlier file, from GetResultsByUser.
             Assert.Contains("\"board-call.mp4\"", player.Screen());
+
+            // Its open button, in the opened row, opens the file itself, whatever its name holds.
+            Assert.True(player.WaitFor(() =>
+            {
+                var row = player.Scene.Canvas.GetComponentsInChildren<FileConfidenceObjectHandler>(true).First(r => r.File?.LocalMetadata?.FilePath == file);
+                var open = (OpenUrlButton)SceneTools.Get(row, "openFileButton");
+                if (!row.ConfidenceObjectHandler.CollapseElement.IsExpanded)
+                {
+                    StandInInput.Click(row.ConfidenceObjectHandler.CollapseElement.gameObject);
+                }
+                if (!open.isActiveAndEnabled || !open.Interactable)
+                {
+                    return false;
+                }
+                StandInInput.Click(open.gameObject);
+                return true;
+            }));
+            Assert.Equal(file, player.Do(() => new Uri(StandInPlayer.OpenedUrls.Last()).LocalPath));
         }
 
         [Fact]

@@ -34,7 +34,12 @@ namespace Elrelio.Client.UI.Animations
                 animationCrt = null;
             }
 
-            gameObject.SetActive(false);
+            // From OnDisable the object is already being deactivated, and the engine rejects a
+            // nested SetActive.
+            if (gameObject.activeInHierarchy)
+            {
+                gameObject.SetActive(false);
+            }
         }
 
         private IEnumerator AnimateShimmerCrt()

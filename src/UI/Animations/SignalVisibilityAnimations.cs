@@ -116,8 +116,8 @@ namespace Elrelio.Client.UI.Animations
             signalTransform.anchorMax = signalTransform.anchorMin + Vector2.one;
 
             // The badge is hidden only when a hide has finished, not when animationT is 0 at the
-            // start of a show.
-            if (animationT == 0f && targetT == 0f)
+            // start of a show, nor from OnDisable while it is already being deactivated.
+            if (animationT == 0f && targetT == 0f && gameObject.activeInHierarchy)
             {
                 gameObject.SetActive(false);
             }

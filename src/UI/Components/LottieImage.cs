@@ -63,6 +63,8 @@ namespace Elrelio.Client.UI.Components
             {
                 skAnim = Animation.Create(stream);
             }
+            // The new animation is seeked and rendered on the next LateUpdate, even at the same time.
+            lastAnimationTime = -1;
             SeekAnimationTime(0);
         }
 

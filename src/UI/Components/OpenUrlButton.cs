@@ -82,7 +82,8 @@ namespace Elrelio.Client.UI.Components
             logger.Log($"Opening {url}, {nameof(forceInBrowser)}={forceInBrowser}");
             if (!forceInBrowser)
             {
-                Application.OpenURL(Uri.EscapeUriString(url));
+                // AbsoluteUri escapes what needs it and keeps escapes already in the URL.
+                Application.OpenURL(new Uri(url).AbsoluteUri);
                 logger.Log("Successfully launched URL");
                 return;
             }

@@ -79,12 +79,16 @@ namespace Elrelio.Client.UI.Components
         }
 
         /// <summary>
-        /// Coroutines stop when the object is disabled, so the flag is reset here. Otherwise the
-        /// button would stay locked after being enabled again.
+        /// Coroutines stop when the object is disabled, so the flag is reset and the state applied
+        /// here. Otherwise the button would stay locked after being enabled again.
         /// </summary>
         private void OnDisable()
         {
             waitingForReport = false;
+            if (userData != null)
+            {
+                ApplyState();
+            }
         }
     }
 }

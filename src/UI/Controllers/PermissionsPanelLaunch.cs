@@ -37,7 +37,7 @@ namespace Elrelio.Client.UI.Controllers
     private void OnEnable()
     {
       string prefValue = PlayerPrefs.GetString(playerPrefsKey);
-      logger.Log("Current permissions viewed state: " + (prefValue ?? "not seen"));
+      logger.Log("Current permissions viewed state: " + (string.IsNullOrEmpty(prefValue) ? "not seen" : prefValue));
       if (prefValue != version || (Application.isEditor && ignorePrefsInEditor))
       {
         StartCoroutine(ForceShowCrt());

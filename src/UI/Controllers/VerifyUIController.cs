@@ -175,6 +175,11 @@ public class VerifyUIController : MonoBehaviour
 
     private void OnEnable()
     {
+        // A delayed activation was stopped with the object; it starts again.
+        if (activatePanelCrt != null)
+        {
+            ActivatePanelDelayed();
+        }
         OnOpenRequestsChange(dataController.OpenRequests);
     }
 }

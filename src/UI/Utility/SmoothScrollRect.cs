@@ -94,8 +94,10 @@ public class SmoothScrollRect : ScrollRect
 			SetContentAnchoredPositionAnimated(targetPosition);
 		}
 
-		// Run our scroll action
+		// Run our scroll action; its own move doesn't interrupt the animation
+		animationInterruptible = false;
 		action();
+		animationInterruptible = true;
 
 		// Save the new target position
 		targetPosition = content.anchoredPosition;

@@ -41,7 +41,7 @@ namespace Elrelio.Client.UI.Utility
             raw = raw.Trim();
 
             // Try rgb() or rgba()
-            var rgbaMatch = Regex.Match(raw, @"rgba?\s*\(\s*(\d{1,3})\s*,\s*(\d{1,3})\s*,\s*(\d{1,3})(?:\s*,\s*([\d\.]+))?\s*\)", RegexOptions.IgnoreCase);
+            var rgbaMatch = Regex.Match(raw, @"rgba?\s*\(\s*(\d{1,3})\s*,\s*(\d{1,3})\s*,\s*(\d{1,3})(?:\s*,\s*(\d+(?:\.\d*)?|\.\d+))?\s*\)", RegexOptions.IgnoreCase);
             if (rgbaMatch.Success)
             {
                 float r = int.Parse(rgbaMatch.Groups[1].Value) / 255f;

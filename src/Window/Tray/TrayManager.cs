@@ -113,6 +113,8 @@ namespace Elrelio.Client.Window.Tray
         }
         void Awake()
         {
+            // The backoff starts from its starting period even when this first init fails.
+            retryPeriod = trayIconStartRetryPeriod;
             InitTrayIcon();
         }
         void Update()

@@ -73,8 +73,8 @@ namespace Elrelio.Client.UI.Components.HideMenu
 				gameObject.SetActive(true);
 			}
 
-			// A disabled GameObject does not run coroutines, so skip the animation then.
-			instant |= !gameObject.activeSelf;
+			// A GameObject inactive in the hierarchy does not run coroutines, so skip the animation then.
+			instant |= !isActiveAndEnabled;
 
 			// Stopping first ensures only one coroutine writes amount at a time.
 			if (animCrt != null)

@@ -52,8 +52,8 @@ namespace Elrelio.Client.UI.Components.HideMenu
 
 			this.highlighted = highlighted;
 
-			// A disabled GameObject does not run coroutines, so skip the animation then.
-			instant |= !gameObject.activeSelf;
+			// A GameObject inactive in the hierarchy does not run coroutines, so skip the animation then.
+			instant |= !isActiveAndEnabled;
 
 			if (animCrt != null)
 			{
