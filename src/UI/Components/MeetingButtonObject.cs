@@ -136,7 +136,8 @@ namespace Elrelio.Client.UI.Components
 
             if (EventData.HasValidMeetingLink())
             {
-                var joinUrl = Uri.EscapeUriString(EventData.FullUrl);
+                // AbsoluteUri escapes what needs it and keeps escapes already in the link.
+                var joinUrl = new Uri(EventData.FullUrl).AbsoluteUri;
                 logger.Log($"Joining meeting at {joinUrl}");
                 Application.OpenURL(joinUrl);
             }
