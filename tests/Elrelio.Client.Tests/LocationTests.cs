@@ -18,6 +18,7 @@ namespace Elrelio.Client.Tests
         public void TheReportCarriesThePublicIpAndTheAllowedLocation()
         {
             var location = player.Do(() => player.Scene.Root.GetComponentsInChildren<LocationServiceManager>(true)[0]);
+            CultureInfo culture = player.Do(() => CultureInfo.CurrentCulture);
             player.Do(() =>
             {
                 // Where the decimal separator is a comma, the report still carries points.
@@ -39,7 +40,7 @@ namespace Elrelio.Client.Tests
             {
                 player.Do(() =>
                 {
-                    CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+                    CultureInfo.CurrentCulture = culture;
                     Native.MNT_StandIn_AnswerPermission("location", -1);
                     StandInPlayer.SendApplicationFocus(true);
                 });
